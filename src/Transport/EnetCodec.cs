@@ -21,7 +21,7 @@ namespace RepoSteamTransport.Transport
         public const int FragmentMaxCount = 128;
         public const int FragmentMaxTotalBytes = 262144;
 
-        public struct IncomingCommand
+        public class IncomingCommand
         {
             public byte Type, Channel, Flags;
             public int Size;

@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx.Logging;
+using RepoSteamTransport;
+using UnityEngine;
+using Xunit;
+
+// The plug-in's state is static (config, patches, host stack): the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RepoSteamTransport.Tests
+{
+    /// <summary>Loads the plug-in once as BepInEx does, and records what it logs.</summary>
+    internal sealed class TestHost : ILogListener
+    {
+        public static readonly List<string> Lines = new List<string>();
+        public static readonly string Dir = Path.Combine(Path.GetTempPath(), "rst-tests-" + Environment.ProcessId);
+        private static Plugin _plugin;
+
+        static TestHost()
+        {
+            lock (BepInEx.Logging.Logger.Listeners) BepInEx.Logging.Logger.Listeners.Add(new TestHost());
+        }
+
+        public void LogEvent(object sender, LogEventArgs e) { lock (Lines) Lines.Add(e.Data?.ToString()); }
+        public void Dispose() { }
+
+        /// <summary>Awake of a fresh plug-in component over the given config text.</summary>
+        public static Plugin Load(string config)
+        {
+            Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
+            Directory.SetCurrentDirectory(Dir);
+            File.WriteAllText(Path.Combine(Dir, "BepInEx", "config", Plugin.PluginGuid + ".cfg"), config);
+            return new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        }
+
+        /// <summary>The plug-in loaded with Enabled=true and every patch applied, once per run.</summary>
+        public static Plugin Plugin
+        {
+            get
+            {
+                if (_plugin == null) _plugin = Load("[General]\nEnabled = true\n");
+                ModConfig.Enabled.Value = true;
+                return _plugin;
+            }
+        }
+
+        public static bool Logged(string part) { lock (Lines) return Lines.Exists(l => l != null && l.Contains(part)); }
+        public static void ClearLog() { lock (Lines) Lines.Clear(); }
+    }
+}
