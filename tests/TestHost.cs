@@ -46,6 +46,16 @@ namespace RepoSteamTransport.Tests
             }
         }
 
+        /// <summary>Evicts every virtual-server session, so no live actor is left for the next test.</summary>
+        public static void ResetServer()
+        {
+            var sessions = (System.Collections.IDictionary)typeof(Transport.VirtualServer)
+                .GetField("Sessions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            var keys = new List<string>();
+            lock (sessions) foreach (string k in sessions.Keys) keys.Add(k);
+            foreach (var k in keys) Transport.VirtualServer.EvictSession(k, "test reset");
+        }
+
         public static bool Logged(string part) { lock (Lines) return Lines.Exists(l => l != null && l.Contains(part)); }
         public static void ClearLog() { lock (Lines) Lines.Clear(); }
     }
