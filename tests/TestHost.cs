@@ -20,6 +20,8 @@ namespace RepoSteamTransport.Tests
 
         static TestHost()
         {
+            // Steam's stand-in keeps its lobbies and relay ports in a folder of this run's own.
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_DIR", Path.Combine(Dir, "steam"));
             lock (BepInEx.Logging.Logger.Listeners) BepInEx.Logging.Logger.Listeners.Add(new TestHost());
         }
 
@@ -40,6 +42,7 @@ namespace RepoSteamTransport.Tests
         {
             get
             {
+                if (!Steamworks.SteamClient.IsValid) Steamworks.SteamClient.Init(480);
                 if (_plugin == null) _plugin = Load("[General]\nEnabled = true\n");
                 ModConfig.Enabled.Value = true;
                 return _plugin;
