@@ -111,14 +111,17 @@ namespace RepoSteamTransport.Tests
                 Assert.True(client.OpRaiseEvent(2, "all", new RaiseEventOptions { Receivers = ReceiverGroup.All }, reliable));
                 Assert.True(client.OpRaiseEvent(3, "master", new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, reliable));
                 Assert.True(client.OpRaiseEvent(4, "target", new RaiseEventOptions { TargetActors = new[] { 2 } }, reliable));
+                Assert.True(client.OpRaiseEvent(6, new byte[3000], new RaiseEventOptions(), reliable));
+                Assert.True(PhotonNetwork.RaiseEvent(7, "fast", new RaiseEventOptions(), SendOptions.SendUnreliable));
                 view.RPC("Greet", client.CurrentRoom.GetPlayer(2), "back");
                 Assert.True(client.OpRaiseEvent(PhotonNetwork.RpcEventCode, new object[] { 7, "Greet", new object[] { "hi" } }, new RaiseEventOptions { TargetActors = new[] { 1 } }, reliable));
-                Pump(() => hostGot.Count == 3 && clientGot.Count == 4 && recorder.Seen.Count == 2, client);
-                // Each reaches just its receivers (the order between two senders is the server's).
+                Pump(() => hostGot.Count == 4 && clientGot.Count == 5 && recorder.Seen.Count == 2, client);
+                // Each reaches just its receivers (the order between two senders is the server's); the large one
+                // goes both ways in fragments, the unreliable one as an unreliable command.
                 hostGot.Sort(StringComparer.Ordinal);
                 clientGot.Sort(StringComparer.Ordinal);
-                Assert.Equal(new[] { "2 all from 2", "200 Greet from 2", "3 master from 2" }, hostGot);
-                Assert.Equal(new[] { "1 others from 1", "2 all from 2", "200 Greet from 1", "4 target from 2" }, clientGot);
+                Assert.Equal(new[] { "2 all from 2", "200 Greet from 2", "3 master from 2", "6 3000B from 2" }, hostGot);
+                Assert.Equal(new[] { "1 others from 1", "2 all from 2", "200 Greet from 1", "4 target from 2", "7 fast from 1" }, clientGot);
                 Assert.Equal("rpc hi from 2", recorder.Seen[1]);
 
                 // The master leaves: the client gets the leave event and the master role; the host returns to the master.
@@ -140,7 +143,7 @@ namespace RepoSteamTransport.Tests
         private static string Describe(EventData e)
         {
             object content = e.Parameters.TryGetValue(245, out object c) ? c : null;
-            string text = content is object[] rpc ? (string)rpc[1] : content as string;
+            string text = content is object[] rpc ? (string)rpc[1] : content is byte[] b ? b.Length + "B" : content as string;
             return $"{e.Code} {text} from {e.Parameters[254]}";
         }
     }
