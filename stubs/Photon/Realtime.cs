@@ -56,12 +56,13 @@ namespace Photon.Realtime
 
     public class Player
     {
-        public int ActorNumber { get; internal set; }
+        public int ActorNumber { get; set; }
         public bool IsLocal { get; }
         public Hashtable CustomProperties { get; internal set; } = new Hashtable();
         internal Room Room;
         public bool IsMasterClient => Room != null && Room.MasterClientId == ActorNumber;
 
+        public Player() { }
         public Player(int actorNumber, bool isLocal) { ActorNumber = actorNumber; IsLocal = isLocal; }
         public override string ToString() => "#" + ActorNumber.ToString("00");
     }
