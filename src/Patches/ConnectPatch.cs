@@ -467,6 +467,22 @@ namespace RepoSteamTransport.Patches
     }
 
     /// <summary>
+    /// ForceVoiceTransmit: open microphone. While in a room, turning Recorder.TransmitEnabled
+    /// off (push-to-talk release, mute) is turned into keeping it on.
+    /// </summary>
+    [HarmonyPatch(typeof(Photon.Voice.Unity.Recorder), nameof(Photon.Voice.Unity.Recorder.TransmitEnabled), MethodType.Setter)]
+    internal static class ForceVoiceTransmitPatch
+    {
+        private static void Prefix(ref bool value)
+        {
+            if (!(ModConfig.Enabled?.Value ?? false)) return;
+            if (value || !(ModConfig.ForceVoiceTransmit?.Value ?? false) || !PhotonNetwork.InRoom) return;
+            value = true;
+            if (Plugin.Verbose) Plugin.Log?.LogInfo("[voice-force] TransmitEnabled kept on (ForceVoiceTransmit)");
+        }
+    }
+
+    /// <summary>
     /// Replaces DataDirector.PhotonSetAppId in PhotonCompat mode: V16 serializer,
     /// empty app ids, server 127.0.0.1:5055, no name server.
     /// </summary>
