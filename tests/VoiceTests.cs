@@ -1,19 +1,151 @@
+using System;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using ExitGames.Client.Photon;
+using Photon.Pun;
+using Photon.Realtime;
 using Photon.Voice;
 using Photon.Voice.PUN;
 using Photon.Voice.Unity;
 using RepoSteamTransport.Patches;
+using RepoSteamTransport.Transport;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace RepoSteamTransport.Tests
 {
     public class VoiceTests
     {
-        private static void SetStatic(System.Type t, string field, object value) =>
+        private static void SetStatic(Type t, string field, object value) =>
             t.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+
+        /// <summary>Steps frames (the plug-in's Update pumps the fabric; the clients are served in theirs) until done.</summary>
+        private static void Pump(Func<bool> done, int seconds = 10)
+        {
+            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!done())
+            {
+                Assert.True(DateTime.UtcNow < until, "timed out");
+                Frame.Step();
+                Thread.Sleep(2);
+            }
+        }
+
+        private static void HostJoins(string room)
+        {
+            Assert.True(PhotonNetwork.ConnectUsingSettings());
+            Pump(() => PhotonNetwork.NetworkClientState == ClientState.ConnectedToMasterServer);
+            Assert.True(PhotonNetwork.JoinOrCreateRoom(room));
+            Pump(() => PhotonNetwork.InRoom);
+        }
+
+        /// <summary>The host in a room, its PunVoiceClient transmitting in the voice room, and a second voice connection there.</summary>
+        private static (PunVoiceClient, VoiceConnection) VoiceRoom(string room)
+        {
+            HostJoins(room);
+            Microphone.devices = new[] { "Microphone" };
+            var pvc = new GameObject("VoiceConnection(Clone)").AddComponent<PunVoiceClient>();
+            var rec = pvc.gameObject.AddComponent<Recorder>();
+            pvc.PrimaryRecorder = rec;
+            rec.RecordingEnabled = true;
+            rec.TransmitEnabled = true;
+            Pump(() => pvc.Client.InRoom);
+            var other = new GameObject("listener").AddComponent<VoiceConnection>();
+            Assert.True(other.ConnectUsingSettings(new AppSettings()));
+            Pump(() => other.Client.State == ClientState.ConnectedToMasterServer);
+            Assert.True(other.Client.OpJoinOrCreateRoom("any_voice_"));
+            Pump(() => other.Client.InRoom);
+            return (pvc, other);
+        }
+
+        private static void CleanUp(params VoiceConnection[] voices)
+        {
+            foreach (var v in voices.Where(v => v != null)) { v.Client.Disconnect(); Object.Destroy(v.gameObject); }
+            PhotonNetwork.Disconnect();
+            try { Pump(() => PhotonNetwork.NetworkClientState == ClientState.Disconnected, 3); }
+            finally
+            {
+                Microphone.devices = new string[0];
+                SdrFabric.StopHost();
+                TestHost.ResetServer();
+            }
+        }
+
+        [Fact]
+        public void VoiceRoom_RelaysVoiceInfoAndSliceFramesWithTheSender()
+        {
+            _ = TestHost.Plugin;
+            PunVoiceClient pvc = null;
+            VoiceConnection other = null;
+            try
+            {
+                (pvc, other) = VoiceRoom("talk");
+                Assert.Equal("sdr://loopback:7777", pvc.Client.MasterServerAddress);
+                Assert.EndsWith(":7779", pvc.Client.GameServerAddress);
+                Assert.Equal("talk_voice_", other.Client.CurrentRoom.Name);
+                Pump(() => other.VoiceClient.RemoteVoiceInfos.Any(v => v.FramesReceived > 0));
+                var voice = other.VoiceClient.RemoteVoiceInfos.Single();
+                Assert.Equal(pvc.Client.LocalPlayer.ActorNumber, voice.PlayerId);
+                Assert.Equal(640, voice.LastFrame.Length);
+                Assert.Contains(voice.LastFrame, b => b != 0);
+            }
+            finally { CleanUp(pvc, other); }
+        }
+
+        [Fact]
+        public void Upkeep_ReSendsTheVoiceInfo_AndLogsTheVoiceDiagnostics()
+        {
+            _ = TestHost.Plugin;
+            PunVoiceClient pvc = null;
+            VoiceConnection other = null;
+            int infos = 0;
+            try
+            {
+                (pvc, other) = VoiceRoom("upkeep");
+                other.Client.EventReceived += e => { if (e.Code == VoiceClient.VoiceInfoEvent) infos++; };
+                Pump(() => other.VoiceClient.RemoteVoiceInfos.Any());
+                infos = 0;
+                ModConfig.Verbose.Value = true;
+                var plugin = TestHost.Plugin;
+                foreach (var tick in new[] { "_voiceResendTick", "_voiceDiagTick" })
+                    typeof(Plugin).GetField(tick, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(plugin, Environment.TickCount - 20000);
+                Pump(() => infos > 0);
+                Assert.True(TestHost.Logged("[voice-resend] re-published voice info for 1 local voice(s)"));
+                Assert.True(TestHost.Logged("[voice-diag] localVoices=1 remoteVoices=0 transmit=True"));
+            }
+            finally
+            {
+                ModConfig.Verbose.Value = false;
+                CleanUp(pvc, other);
+            }
+        }
+
+        [Fact]
+        public void ForceVoiceTransmit_KeepsTransmitOnInARoom_OnlyWhenOn()
+        {
+            _ = TestHost.Plugin;
+            var rec = new GameObject("recorder").AddComponent<Recorder>();
+            try
+            {
+                ModConfig.ForceVoiceTransmit.Value = true;
+                rec.TransmitEnabled = false;
+                Assert.False(rec.TransmitEnabled);
+                HostJoins("open-mic");
+                rec.TransmitEnabled = false;
+                Assert.True(rec.TransmitEnabled);
+                ModConfig.ForceVoiceTransmit.Value = false;
+                rec.TransmitEnabled = false;
+                Assert.False(rec.TransmitEnabled);
+            }
+            finally
+            {
+                ModConfig.ForceVoiceTransmit.Value = false;
+                Object.Destroy(rec.gameObject);
+                CleanUp();
+            }
+        }
 
         [Fact]
         public void DuplicatePunVoiceClient_CloneSurvives_AndUnknownViewGetsGlobalSpeaker()
@@ -25,7 +157,8 @@ namespace RepoSteamTransport.Tests
             {
                 Frame.Step();
                 Assert.False(scene.gameObject);
-                Assert.True(clone.gameObject);
+                Assert.Equal(ClientState.PeerCreated, scene.Client.State);
+                Assert.NotEqual(ClientState.PeerCreated, clone.Client.State);
                 Assert.Same(clone, PunVoiceClient.ExistingInstance);
 
                 // A voice info whose PhotonView id is not found: the global speaker plays it.
@@ -36,10 +169,7 @@ namespace RepoSteamTransport.Tests
                 var speaker = Assert.IsType<Speaker>(clone.VoiceClient.RemoteVoiceInfos.Single().Speaker);
                 Assert.Equal("Speaker (global)", speaker.gameObject.name);
             }
-            finally
-            {
-                Object.Destroy(clone.gameObject);
-            }
+            finally { CleanUp(clone); }
         }
 
         [Fact]

@@ -51,12 +51,23 @@ namespace Photon.Voice
 
         public void RemoveLocalVoice(LocalVoice voice) => localVoices.Remove(voice.Id);
 
-        public void ClearRemoteVoices() { lock (remoteVoices) remoteVoices.Clear(); }
+        /// <summary>A new actor in the voice room gets the infos of the local voices.</summary>
+        internal void OnPlayerJoined(int actorNr)
+        {
+            foreach (LocalVoice voice in localVoices.Values) voice.SendVoiceInfo(new[] { actorNr });
+        }
+
+        /// <summary>The voices of an actor who left (every remote voice when actorNr is 0).</summary>
+        internal void OnPlayerLeft(int actorNr)
+        {
+            lock (remoteVoices)
+                foreach (var key in remoteVoices.Keys.Where(k => actorNr == 0 || k.Item1 == actorNr).ToList()) remoteVoices.Remove(key);
+        }
 
         internal bool Send(byte code, object data, bool targetMe, int[] targetPlayers, bool reliable) =>
             transport.SendVoiceEvent(code, data, targetMe, targetPlayers, reliable);
 
-        /// <summary>Events of the voice room: voice infos, frames, and actors leaving.</summary>
+        /// <summary>Events of the voice room: voice infos and frames.</summary>
         public void OnEvent(EventData ev)
         {
             int sender = ev.Parameters.TryGetValue(254, out var s) && s is int i ? i : 0;
@@ -84,11 +95,6 @@ namespace Photon.Voice
                 rv.FramesReceived++;
                 if (rv.Speaker is Unity.Speaker speaker) speaker.FramesPlayed++;
             }
-            else if (ev.Code == 254)
-            {
-                lock (remoteVoices)
-                    foreach (var key in remoteVoices.Keys.Where(k => k.Item1 == sender).ToList()) remoteVoices.Remove(key);
-            }
         }
     }
 
@@ -106,7 +112,7 @@ namespace Photon.Voice
             voiceClient = client; Id = id; Name = name; UserData = userData;
         }
 
-        internal void SendVoiceInfo() => sendVoiceInfoAndConfigFrame(false, null);
+        internal void SendVoiceInfo(int[] targetPlayers = null) => sendVoiceInfoAndConfigFrame(false, targetPlayers);
 
         /// <summary>The voice info (event 202) to the room's others, to this client too, or to the given actors.</summary>
         protected void sendVoiceInfoAndConfigFrame(bool targetMe, int[] targetPlayers) =>
@@ -136,17 +142,25 @@ namespace Photon.Voice.Unity
         {
             VoiceClient = new VoiceClient(this);
             VoiceClient.RemoteVoiceAdded += info => info.Speaker = OnRemoteVoice(info);
+            Client.EventReceived += VoiceClient.OnEvent;
+            Client.PlayerEnteredRoom += p => VoiceClient.OnPlayerJoined(p.ActorNumber);
+            Client.PlayerLeftRoom += p => VoiceClient.OnPlayerLeft(p.ActorNumber);
+            Client.LeftRoom += () => VoiceClient.OnPlayerLeft(0);
+            Client.Disconnected += _ => VoiceClient.OnPlayerLeft(0);
         }
 
+        /// <summary>Connects Client to the master named by the settings given, else by Settings.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool ConnectUsingSettings(AppSettings overwriteSettings = null) => false;
+        public bool ConnectUsingSettings(AppSettings overwriteSettings = null) => Client.ConnectUsingSettings(overwriteSettings ?? Settings);
 
-        internal bool SendVoiceEvent(byte code, object data, bool targetMe, int[] targetPlayers, bool reliable) => false;
+        internal bool SendVoiceEvent(byte code, object data, bool targetMe, int[] targetPlayers, bool reliable) =>
+            Client.OpRaiseEvent(code, data, new RaiseEventOptions { TargetActors = targetPlayers, Receivers = targetMe ? ReceiverGroup.All : ReceiverGroup.Others },
+                reliable ? SendOptions.SendReliable : SendOptions.SendUnreliable);
 
         /// <summary>The speaker that plays a new remote voice; a plain connection plays none.</summary>
         protected virtual object OnRemoteVoice(RemoteVoiceInfo info) => null;
 
-        protected virtual void Update() { }
+        protected virtual void Update() => Client.Service();
     }
 
     /// <summary>Plays a remote voice (counts the frames it is given).</summary>
@@ -210,6 +224,7 @@ namespace Photon.Voice.Unity
 namespace Photon.Voice.PUN
 {
     using Photon.Pun;
+    using Photon.Realtime;
     using Photon.Voice.Unity;
 
     /// <summary>The voice connection that follows PhotonNetwork's room into its voice room.</summary>
@@ -226,9 +241,18 @@ namespace Photon.Voice.PUN
             ConnectUsingSettings();
         }
 
+        /// <summary>Follows PhotonNetwork's room into its voice room, where the primary recorder gets its voice.</summary>
         protected override void Update()
         {
             base.Update();
+            if (PhotonNetwork.InRoom && Client.State == ClientState.ConnectedToMasterServer)
+                Client.OpJoinOrCreateRoom(PhotonNetwork.CurrentRoom.Name + VoiceRoomSuffix);
+            else if (!PhotonNetwork.InRoom && Client.InRoom)
+                Client.OpLeaveRoom();
+            Recorder rec = PrimaryRecorder;
+            if (rec == null) return;
+            if (Client.InRoom && rec.Voice == null) rec.Voice = VoiceClient.CreateLocalVoiceAudio(rec.name, rec.UserData);
+            else if (!Client.InRoom && rec.Voice != null) { VoiceClient.RemoveLocalVoice(rec.Voice); rec.Voice = null; }
         }
 
         protected override object OnRemoteVoice(RemoteVoiceInfo info) =>
