@@ -78,7 +78,7 @@ namespace RepoSteamTransport.Tests
         {
             _ = TestHost.Plugin;
             PunVoiceClient pvc = null;
-            VoiceConnection other = null;
+            VoiceConnection other = null, client = null;
             try
             {
                 (pvc, other) = VoiceRoom("talk");
@@ -90,8 +90,20 @@ namespace RepoSteamTransport.Tests
                 Assert.Equal(pvc.Client.LocalPlayer.ActorNumber, voice.PlayerId);
                 Assert.Equal(640, voice.LastFrame.Length);
                 Assert.Contains(voice.LastFrame, b => b != 0);
+
+                // A client's voice connection goes to its target.
+                ModConfig.Role.Value = "Client";
+                ModConfig.HostAddress.Value = "127.0.0.1";
+                client = new GameObject("client voice").AddComponent<VoiceConnection>();
+                client.ConnectUsingSettings();
+                Assert.Equal("sdr://127.0.0.1:7777", client.Client.MasterServerAddress);
             }
-            finally { CleanUp(pvc, other); }
+            finally
+            {
+                ModConfig.Role.Value = "Auto";
+                ModConfig.HostAddress.Value = "";
+                CleanUp(pvc, other, client);
+            }
         }
 
         [Fact]
