@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using RepoSteamTransport.Transport;
+using UnityEngine;
+using Xunit;
+
+namespace RepoSteamTransport.Tests
+{
+    /// <summary>Joining a host: the relay, lobby publishing, LAN discovery, the signed hello, lobby auth.</summary>
+    public class SteamJoinTests : IDisposable
+    {
+        private readonly ulong _me;
+
+        public SteamJoinTests()
+        {
+            _ = TestHost.Plugin;
+            _me = SdrFabric.LocalSteamId;
+        }
+
+        public void Dispose()
+        {
+            SteamLobbyManager.instance?.LeaveLobby();
+            SdrFabric.StopHost();
+            TestHost.ResetServer();
+            ModConfig.Role.Value = "Auto";
+            ModConfig.HostAddress.Value = "";
+        }
+
+        // Frames until the condition holds (false after the deadline).
+        private static bool Until(Func<bool> done, int ms = 5000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(ms);
+            while (!done())
+            {
+                if (DateTime.UtcNow > end) return false;
+                Frame.Step();
+                Thread.Sleep(5);
+            }
+            return true;
+        }
+
+        // This process hosts a lobby (Region written by the game's create) and the host stack.
+        private static Steamworks.Data.Lobby HostWithLobby()
+        {
+            var lm = SteamLobbyManager.instance ?? new GameObject("lobby").AddComponent<SteamLobbyManager>();
+            Assert.True(lm.HostLobby(""));
+            Assert.True(SdrFabric.StartHost());
+            var lobby = lm.currentLobby;
+            Assert.True(Until(() => lobby.GetData("rtok").Length > 0), "rtok published");
+            return lobby;
+        }
+
+        // An ENet datagram carrying a CT_CONNECT (12-byte header and 32 bytes of connect data).
+        private static byte[] ConnectDatagram(int challenge)
+        {
+            var cmd = new byte[44];
+            cmd[0] = EnetCodec.CT_CONNECT; cmd[1] = 0xFF; cmd[2] = 1; cmd[3] = 4;
+            EnetCodec.WriteIntBE(cmd, 4, cmd.Length);
+            EnetCodec.WriteIntBE(cmd, 8, 1);
+            return EnetCodec.BuildDatagram(0xFFFF, Environment.TickCount, challenge, new List<byte[]> { cmd });
+        }
+
+        private static bool IsVerifyConnect(byte[] dg) =>
+            EnetCodec.TryParseDatagram(dg, out _, out _, out _, out var cmds) && cmds.Any(c => c.Type == EnetCodec.CT_VERIFYCONNECT);
+
+        private static List<string> SessionKeys()
+        {
+            var sessions = (System.Collections.IDictionary)typeof(VirtualServer)
+                .GetField("Sessions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            lock (sessions) return sessions.Keys.Cast<string>().ToList();
+        }
+
+        private static byte[] ReceiveOrNull(UdpClient udp)
+        {
+            try { var ep = new IPEndPoint(IPAddress.Any, 0); return udp.Receive(ref ep); }
+            catch (SocketException) { return null; }
+        }
+
+        [Fact]
+        public void RelayConnection_CarriesSessionIntoVirtualServer()
+        {
+            Assert.True(SdrFabric.StartHost());
+            var client = SdrFabric.ConnectClient(_me, 7777);
+            var got = new ConcurrentQueue<byte[]>();
+            client.DataSink = got.Enqueue;
+            Assert.True(Until(() => client.Connected), "relay connected");
+
+            Assert.Equal(Steamworks.Result.OK, client.Connection.SendMessage(ConnectDatagram(0x1234)));
+            Assert.True(Until(() => got.Any(IsVerifyConnect)), "CT_VERIFYCONNECT back through the relay");
+            var key = Assert.Single(SessionKeys());
+            Assert.Matches(@"^sdr:c\d+:7777$", key);
+            Assert.Equal(_me, SdrFabric.GetRemotePeerSteamId(key));
+
+            // Stopping the host closes the relay connection and evicts its session.
+            SdrFabric.StopHost();
+            Assert.True(Until(() => !client.Connected), "client told of the close");
+            Assert.Empty(SessionKeys());
+        }
+
+        [Fact]
+        public void LanResponder_AnswersOnlyItsHostWithItsToken()
+        {
+            var lobby = HostWithLobby();
+            Assert.Equal("eu", lobby.GetData("Region"));
+            string tok = lobby.GetData("rtok");
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            udp.Client.ReceiveTimeout = 400;
+            string Ask(string q)
+            {
+                var b = Encoding.ASCII.GetBytes(q);
+                udp.Send(b, b.Length, new IPEndPoint(IPAddress.Loopback, 47977));
+                var r = ReceiveOrNull(udp);
+                return r == null ? null : Encoding.ASCII.GetString(r);
+            }
+            Assert.Equal($"REPOA|{_me}|{tok}", Ask($"REPOQ|{_me}|{tok}"));
+            Assert.Null(Ask($"REPOQ|{_me + 1}|{tok}"));
+            Assert.Null(Ask($"REPOQ|{_me}|0000000000000000"));
+            Assert.Null(Ask($"REPOQ|{_me}"));
+        }
+
+        [Fact]
+        public void UdpHello_WrongOrMissingToken_GetsNoEntry()
+        {
+            var lobby = HostWithLobby();
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            udp.Connect(IPAddress.Loopback, 7777);
+            udp.Client.ReceiveTimeout = 400;
+            var connect = ConnectDatagram(0x55);
+            foreach (var hello in new[] { "RREPO1|0123456789abcdef", "RREPO1|" })
+            {
+                var h = Encoding.ASCII.GetBytes(hello);
+                udp.Send(h, h.Length);
+                Assert.Null(ReceiveOrNull(udp));            // no RREPO2 ack
+                udp.Send(connect, connect.Length);
+                Assert.Null(ReceiveOrNull(udp));            // datagram dropped: not allowlisted
+            }
+            Assert.Empty(SessionKeys());
+
+            // The lobby's token opens the same endpoint.
+            var ok = Encoding.ASCII.GetBytes("RREPO1|" + lobby.GetData("rtok"));
+            udp.Send(ok, ok.Length);
+            Assert.Equal("RREPO2|" + _me, Encoding.ASCII.GetString(ReceiveOrNull(udp) ?? new byte[0]));
+            udp.Send(connect, connect.Length);
+            byte[] verify = null;
+            Assert.True(Until(() => (verify = ReceiveOrNull(udp)) != null), "answered once allowlisted");
+            Assert.True(IsVerifyConnect(verify));
+        }
+    }
+}
