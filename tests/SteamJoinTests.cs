@@ -76,6 +76,26 @@ namespace RepoSteamTransport.Tests
             lock (sessions) return sessions.Keys.Cast<string>().ToList();
         }
 
+        // A Photon join operation (226, room "r") as a reliable ENet command on channel 0.
+        private static byte[] JoinDatagram(int challenge)
+        {
+            var sb = new ExitGames.Client.Photon.StreamBuffer();
+            sb.WriteByte(0xF3); sb.WriteByte(2);
+            new ExitGames.Client.Photon.Protocol16().SerializeOperationRequest(sb, new ExitGames.Client.Photon.OperationRequest
+            { OperationCode = 226, Parameters = new Dictionary<byte, object> { { 255, "r" } } }, false);
+            return EnetCodec.BuildDatagram(0, Environment.TickCount, challenge, new List<byte[]> { EnetCodec.BuildReliablePayload(0, 1, sb.ToArray()) });
+        }
+
+        private static IEnumerable<ExitGames.Client.Photon.OperationResponse> Responses(IEnumerable<byte[]> dgs)
+        {
+            foreach (var dg in dgs)
+                if (EnetCodec.TryParseDatagram(dg, out _, out _, out _, out var cmds))
+                    foreach (var c in cmds)
+                        if (c.Type == EnetCodec.CT_SENDRELIABLE && c.Payload?.Length > 2 && c.Payload[0] == 0xF3 && c.Payload[1] == 3)
+                            yield return new ExitGames.Client.Photon.Protocol16().DeserializeOperationResponse(
+                                new ExitGames.Client.Photon.StreamBuffer(c.Payload.Skip(2).ToArray()), default);
+        }
+
         private static byte[] ReceiveOrNull(UdpClient udp)
         {
             try { var ep = new IPEndPoint(IPAddress.Any, 0); return udp.Receive(ref ep); }
@@ -101,6 +121,26 @@ namespace RepoSteamTransport.Tests
             SdrFabric.StopHost();
             Assert.True(Until(() => !client.Connected), "client told of the close");
             Assert.Empty(SessionKeys());
+        }
+
+        [Fact]
+        public void LobbyAuth_RefusesRelayPeerOutsideTheLobby()
+        {
+            HostWithLobby();
+            var client = SdrFabric.ConnectClient(_me, 7777);
+            var got = new ConcurrentQueue<byte[]>();
+            client.DataSink = got.Enqueue;
+            Assert.True(Until(() => client.Connected), "relay connected");
+            // The relay peer shows up as a SteamId that is not in the host's lobby.
+            var hosts = (List<HostListener>)typeof(SdrFabric).GetField("Hosts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            var listener = hosts.Single(h => h.VirtualPort == 7777);
+            listener.RemoteSteamIds[listener.RemoteSteamIds.Keys.Single()] = 76561190000000001UL;
+
+            client.Connection.SendMessage(ConnectDatagram(7));
+            client.Connection.SendMessage(JoinDatagram(7));
+            Assert.True(Until(() => Responses(got).Any()), "join answered");
+            Assert.Equal(32767, Responses(got).Single().ReturnCode);
+            Assert.True(Until(() => !client.Connected), "link closed after the refusal");
         }
 
         [Fact]

@@ -106,10 +106,11 @@ namespace Steamworks
         internal void Clear() { while (_events.TryDequeue(out _)) { } }
 
         // Runs the callbacks queued before this call, at most bufferSize messages; returns the messages run.
+        // A state change that follows messages waits for the next call, as Steam reports it apart.
         public int Receive(int bufferSize = 32)
         {
             int pending = _events.Count, messages = 0;
-            while (pending-- > 0 && _events.TryPeek(out var e) && !(e.Message && messages >= bufferSize))
+            while (pending-- > 0 && _events.TryPeek(out var e) && (e.Message ? messages < bufferSize : messages == 0))
             {
                 _events.TryDequeue(out e);
                 if (e.Message) messages++;
