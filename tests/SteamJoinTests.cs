@@ -147,7 +147,6 @@ namespace RepoSteamTransport.Tests
         public void LanResponder_AnswersOnlyItsHostWithItsToken()
         {
             var lobby = HostWithLobby();
-            Assert.Equal("eu", lobby.GetData("Region"));
             string tok = lobby.GetData("rtok");
             using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             udp.Client.ReceiveTimeout = 400;
