@@ -6,6 +6,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using ExitGames.Client.Photon;
+using Photon.Pun;
+using Photon.Realtime;
 using RepoSteamTransport.Transport;
 using UnityEngine;
 using Xunit;
@@ -16,6 +19,8 @@ namespace RepoSteamTransport.Tests
     public class SteamJoinTests : IDisposable
     {
         private readonly ulong _me;
+        private LoadBalancingClient _other;     // a second Photon client, served by Until
+        private Action _undo;
 
         public SteamJoinTests()
         {
@@ -25,6 +30,10 @@ namespace RepoSteamTransport.Tests
 
         public void Dispose()
         {
+            _undo?.Invoke();
+            _other?.Disconnect();
+            PhotonNetwork.Disconnect();
+            Until(() => PhotonNetwork.NetworkClientState == ClientState.Disconnected && (_other == null || _other.State == ClientState.Disconnected), 3000);
             SteamLobbyManager.instance?.LeaveLobby();
             SdrFabric.StopHost();
             TestHost.ResetServer();
@@ -33,20 +42,21 @@ namespace RepoSteamTransport.Tests
         }
 
         // Frames until the condition holds (false after the deadline).
-        private static bool Until(Func<bool> done, int ms = 5000)
+        private bool Until(Func<bool> done, int ms = 5000)
         {
             var end = DateTime.UtcNow.AddMilliseconds(ms);
             while (!done())
             {
                 if (DateTime.UtcNow > end) return false;
                 Frame.Step();
+                _other?.Service();
                 Thread.Sleep(5);
             }
             return true;
         }
 
         // This process hosts a lobby (Region written by the game's create) and the host stack.
-        private static Steamworks.Data.Lobby HostWithLobby()
+        private Steamworks.Data.Lobby HostWithLobby()
         {
             var lm = SteamLobbyManager.instance ?? new GameObject("lobby").AddComponent<SteamLobbyManager>();
             Assert.True(lm.HostLobby(""));
@@ -100,6 +110,41 @@ namespace RepoSteamTransport.Tests
         {
             try { var ep = new IPEndPoint(IPAddress.Any, 0); return udp.Receive(ref ep); }
             catch (SocketException) { return null; }
+        }
+
+        [Fact]
+        public void JoinByAddress_SignedHelloMasterPhaseGameServer_Actor2_EventsBothWays()
+        {
+            var lobby = HostWithLobby();
+            // The host's own Photon client, in its room through the in-process loopback (actor 1).
+            _other = new LoadBalancingClient { SerializationProtocol = SerializationProtocol.GpBinaryV16 };
+            _other.LoadBalancingPeer.SocketImplementationConfig[ConnectionProtocol.Udp] = typeof(SteamSdrSocket);
+            var hostGot = new List<object>();
+            _other.EventReceived += e => hostGot.Add(e.Parameters[245]);
+            Assert.True(_other.ConnectUsingSettings(new AppSettings { Server = "sdr://loopback", Port = 7777 }));
+            Assert.True(Until(() => _other.State == ClientState.ConnectedToMasterServer) && _other.OpJoinOrCreateRoom("addr-room"));
+            Assert.True(Until(() => _other.InRoom), "host in its room");
+
+            // The joining player: HostAddress, so direct UDP signed with the lobby's rtok.
+            ModConfig.Role.Value = "Client";
+            ModConfig.HostAddress.Value = "127.0.0.1";
+            Assert.True(Until(() => SdrFabric.GetHostLobbyToken() == lobby.GetData("rtok")), "client reads rtok");
+            var clientGot = new List<object>();
+            Action<EventData> onClient = e => clientGot.Add(e.Parameters[245]);
+            PhotonNetwork.NetworkingClient.EventReceived += onClient;
+            _undo = () => PhotonNetwork.NetworkingClient.EventReceived -= onClient;
+            Assert.True(PhotonNetwork.ConnectUsingSettings());
+            Assert.True(Until(() => PhotonNetwork.NetworkClientState == ClientState.ConnectedToMasterServer), "master phase");
+            Assert.Equal("sdr://127.0.0.1:7777", PhotonNetwork.NetworkingClient.MasterServerAddress);
+            Assert.True(PhotonNetwork.JoinRoom("addr-room"));
+            Assert.True(Until(() => PhotonNetwork.InRoom && _other.CurrentRoom.PlayerCount == 2), "joined the host's room");
+            // The game server is given by address (the interface that took the datagram), not by SteamId.
+            Assert.Matches(@"^sdr://\d+\.\d+\.\d+\.\d+:7778$", PhotonNetwork.NetworkingClient.GameServerAddress);
+            Assert.Equal(2, PhotonNetwork.LocalPlayer.ActorNumber);
+
+            Assert.True(_other.OpRaiseEvent(1, "to client", new RaiseEventOptions(), SendOptions.SendReliable));
+            Assert.True(PhotonNetwork.RaiseEvent(2, "to host", new RaiseEventOptions(), SendOptions.SendReliable));
+            Assert.True(Until(() => clientGot.Contains("to client") && hostGot.Contains("to host")), "events both ways");
         }
 
         [Fact]
