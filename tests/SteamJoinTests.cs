@@ -30,6 +30,7 @@ namespace RepoSteamTransport.Tests
 
         public void Dispose()
         {
+            if (Steamworks.SteamClient.SteamId != _me) AsSteamId(_me);
             _undo?.Invoke();
             _other?.Disconnect();
             PhotonNetwork.Disconnect();
@@ -53,6 +54,13 @@ namespace RepoSteamTransport.Tests
                 Thread.Sleep(5);
             }
             return true;
+        }
+
+        // The stand-in takes its SteamId from STEAM_STANDIN_ID at Init: one process plays two players.
+        private static void AsSteamId(ulong id)
+        {
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_ID", id.ToString());
+            Steamworks.SteamClient.Init(480);
         }
 
         // This process hosts a lobby (Region written by the game's create) and the host stack.
@@ -145,6 +153,28 @@ namespace RepoSteamTransport.Tests
             Assert.True(_other.OpRaiseEvent(1, "to client", new RaiseEventOptions(), SendOptions.SendReliable));
             Assert.True(PhotonNetwork.RaiseEvent(2, "to host", new RaiseEventOptions(), SendOptions.SendReliable));
             Assert.True(Until(() => clientGot.Contains("to client") && hostGot.Contains("to host")), "events both ways");
+        }
+
+        [Fact]
+        public void JoinByLobby_LanDiscoveryFindsTheOwner_ThenDirectUdp()
+        {
+            // LAN discovery broadcasts: only inside the network namespace that .ci/run makes.
+            if (Environment.GetEnvironmentVariable("RST_NETNS") == null) return;
+            ulong owner = _me + 1000;
+            AsSteamId(owner);
+            var lobby = HostWithLobby();
+            AsSteamId(_me);
+            Assert.True(SteamLobbyManager.instance.JoinLobby(lobby.Id));
+            Assert.False(ModConfig.IsHostRole());
+            Assert.True(Until(() => SdrFabric.GetHostLobbyToken() == lobby.GetData("rtok")), "client reads rtok");
+
+            Assert.True(PhotonNetwork.ConnectUsingSettings());
+            Assert.True(Until(() => PhotonNetwork.NetworkClientState == ClientState.ConnectedToMasterServer, 8000), "master phase");
+            Assert.Equal($"sdr://{owner}:7777", PhotonNetwork.NetworkingClient.MasterServerAddress);
+            Assert.True(PhotonNetwork.JoinOrCreateRoom("lan-room"));
+            Assert.True(Until(() => PhotonNetwork.InRoom), "joined");
+            // The host answered the broadcast from the namespace's address: the ladder's first rung, not the relay.
+            Assert.Equal("sdr://192.0.2.1:7778", PhotonNetwork.NetworkingClient.GameServerAddress);
         }
 
         [Fact]
