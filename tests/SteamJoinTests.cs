@@ -97,21 +97,21 @@ namespace RepoSteamTransport.Tests
         // A Photon join operation (226, room "r") as a reliable ENet command on channel 0.
         private static byte[] JoinDatagram(int challenge)
         {
-            var sb = new ExitGames.Client.Photon.StreamBuffer();
+            var sb = new StreamBuffer();
             sb.WriteByte(0xF3); sb.WriteByte(2);
-            new ExitGames.Client.Photon.Protocol16().SerializeOperationRequest(sb, new ExitGames.Client.Photon.OperationRequest
+            new Protocol16().SerializeOperationRequest(sb, new OperationRequest
             { OperationCode = 226, Parameters = new Dictionary<byte, object> { { 255, "r" } } }, false);
             return EnetCodec.BuildDatagram(0, Environment.TickCount, challenge, new List<byte[]> { EnetCodec.BuildReliablePayload(0, 1, sb.ToArray()) });
         }
 
-        private static IEnumerable<ExitGames.Client.Photon.OperationResponse> Responses(IEnumerable<byte[]> dgs)
+        private static IEnumerable<OperationResponse> Responses(IEnumerable<byte[]> dgs)
         {
             foreach (var dg in dgs)
                 if (EnetCodec.TryParseDatagram(dg, out _, out _, out _, out var cmds))
                     foreach (var c in cmds)
                         if (c.Type == EnetCodec.CT_SENDRELIABLE && c.Payload?.Length > 2 && c.Payload[0] == 0xF3 && c.Payload[1] == 3)
-                            yield return new ExitGames.Client.Photon.Protocol16().DeserializeOperationResponse(
-                                new ExitGames.Client.Photon.StreamBuffer(c.Payload.Skip(2).ToArray()), default);
+                            yield return new Protocol16().DeserializeOperationResponse(
+                                new StreamBuffer(c.Payload.Skip(2).ToArray()), default);
         }
 
         private static byte[] ReceiveOrNull(UdpClient udp)
