@@ -35,8 +35,6 @@ namespace Steamworks
             SteamId = ulong.TryParse(env, out var id) && id != 0 ? id : 76561190000000000UL + (ulong)new Random().Next(1, int.MaxValue);
             IsValid = true;
         }
-
-        public static void Shutdown() => IsValid = false;
     }
 
     public struct Friend
