@@ -267,12 +267,12 @@ namespace RepoSteamTransport.Patches
                 // Each probe runs through Read, so a null singleton or a missing field yields "?"
                 // for that value instead of aborting the whole line.
                 string state      = Read(() => GameDirector.instance.currentState.ToString());
-                string allReady   = Read(() => Traverse.Create(LevelGenerator.Instance)?.Field("AllPlayersReady")?.GetValue<bool>().ToString());
-                string generated  = Read(() => Traverse.Create(LevelGenerator.Instance)?.Field("Generated")?.GetValue<bool>().ToString());
+                string allReady   = Read(() => Traverse.Create(LevelGenerator.Instance)?.Field("AllPlayersReady")?.GetValue()?.ToString());
+                string generated  = Read(() => Traverse.Create(LevelGenerator.Instance)?.Field("Generated")?.GetValue()?.ToString());
                 string avatars    = Read(() => Traverse.Create(__instance)?.Field("instantiatedPlayerAvatars")?.GetValue<int>().ToString());
-                string animDone   = Read(() => Traverse.Create(LoadingUI.instance)?.Field("levelAnimationCompleted")?.GetValue<bool>().ToString());
-                string animStart  = Read(() => Traverse.Create(LoadingUI.instance)?.Field("levelAnimationStarted")?.GetValue<bool>().ToString());
-                string handoff    = Read(() => Traverse.Create(RunManager.instance)?.Property("SceneHandoffActive")?.GetValue<bool>().ToString());
+                string animDone   = Read(() => Traverse.Create(LoadingUI.instance)?.Field("levelAnimationCompleted")?.GetValue()?.ToString());
+                string animStart  = Read(() => Traverse.Create(LoadingUI.instance)?.Field("levelAnimationStarted")?.GetValue()?.ToString());
+                string handoff    = Read(() => Traverse.Create(RunManager.instance)?.Property("SceneHandoffActive")?.GetValue()?.ToString());
                 string inRoom     = Read(() => PhotonNetwork.InRoom.ToString());
                 string master     = Read(() => PhotonNetwork.CurrentRoom?.MasterClientId.ToString() ?? "-");
                 string me         = Read(() => PhotonNetwork.LocalPlayer.ActorNumber.ToString());
