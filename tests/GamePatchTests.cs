@@ -45,6 +45,18 @@ namespace RepoSteamTransport.Tests
             Assert.Equal("", s.AppIdRealtime);
             Assert.Equal("", s.AppIdVoice);
             Assert.False(s.UseNameServer);
+
+            var lm = SteamLobbyManager.instance ?? new GameObject("SteamLobbyManager").AddComponent<SteamLobbyManager>();
+            Assert.True(lm.HostLobby(""));
+            try
+            {
+                Assert.Equal("eu", lm.currentLobby.GetData("Region"));
+                lm.currentLobby.SetData("Region", " ");
+                Assert.Equal("eu", lm.currentLobby.GetData("Region"));
+                lm.currentLobby.SetData("Region", "us");
+                Assert.Equal("us", lm.currentLobby.GetData("Region"));
+            }
+            finally { lm.LeaveLobby(); }
         }
 
         private static void ResetProbes()
