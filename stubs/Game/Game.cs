@@ -22,7 +22,7 @@ public class NetworkManager : MonoBehaviourPunCallbacks
         view.ViewID = SceneViewId;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)] public void LeavePhotonRoom() { /*PhotonNetwork.LeaveRoom();*/ }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void LeavePhotonRoom() { PhotonNetwork.LeaveRoom(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public override void OnPlayerEnteredRoom(Player newPlayer) { }
 
     // The level is still loading while the generator is missing or has not seen every player.
@@ -124,7 +124,7 @@ public class MenuPageRegions : MonoBehaviourPunCallbacks
         PhotonNetwork.ConnectUsingSettings();
     }
 
-    public void OnConnectedToMaster() { connectedToMaster = true; }
+    public override void OnConnectedToMaster() { connectedToMaster = true; }
     public void PickRegion(string region) { pickedRegion = region; }
 }
 
