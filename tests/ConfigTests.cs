@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using HarmonyLib;
 using Steamworks;
-using UnityEngine;
 using Xunit;
 
 namespace RepoSteamTransport.Tests
@@ -44,8 +43,8 @@ namespace RepoSteamTransport.Tests
         [Fact]
         public void Role_AndTargetAddress_FollowConfigThenLobby()
         {
-            _ = TestHost.Plugin;
-            var lm = SteamLobbyManager.instance ?? new GameObject("SteamLobbyManager").AddComponent<SteamLobbyManager>();
+            GameScene.Load();
+            var lm = SteamLobbyManager.instance;
             ulong me = SteamClient.SteamId, other = me + 7;
             try
             {

@@ -1,9 +1,14 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
 using RepoSteamTransport.Patches;
+using RepoSteamTransport.Transport;
 using UnityEngine;
 using Xunit;
 
@@ -19,11 +24,73 @@ namespace RepoSteamTransport.Tests
             _ = TestHost.Plugin;
             Make(GameDirector.instance); Make(LevelGenerator.Instance); Make(LoadingUI.instance); Make(RunManager.instance);
             Make(GameManager.instance); Make(DataDirector.instance); Make(Platforms.PlatformManager.instance);
+            Make(SteamLobbyManager.instance);
             return Make(NetworkManager.instance);
         }
 
         public static void SetStatic(Type t, string field, object value) =>
             t.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+        public static object GetStatic(Type t, string field) => t.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+        public static List<string> SessionKeys()
+        {
+            var sessions = (IDictionary)GetStatic(typeof(VirtualServer), "Sessions");
+            lock (sessions) return sessions.Keys.Cast<string>().ToList();
+        }
+
+        /// <summary>Frames (and the other clients served) until done, for at most 10 s.</summary>
+        public static void Pump(Func<bool> done, params LoadBalancingClient[] others)
+        {
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (!done())
+            {
+                Assert.True(DateTime.UtcNow < until, "timed out");
+                Frame.Step();
+                foreach (var c in others) c.Service();
+                Thread.Sleep(2);
+            }
+        }
+
+        public static void HostConnects()
+        {
+            Assert.True(PhotonNetwork.ConnectUsingSettings());
+            Pump(() => PhotonNetwork.NetworkClientState == ClientState.ConnectedToMasterServer);
+        }
+
+        public static void HostJoins(string room)
+        {
+            HostConnects();
+            Assert.True(PhotonNetwork.JoinOrCreateRoom(room));
+            Pump(() => PhotonNetwork.InRoom);
+        }
+
+        /// <summary>Another player's client, joined to the host's room through the loopback.</summary>
+        public static LoadBalancingClient Joins(string room, List<EventData> rpcs, params LoadBalancingClient[] others)
+        {
+            var c = new LoadBalancingClient { SerializationProtocol = SerializationProtocol.GpBinaryV16 };
+            c.LoadBalancingPeer.SocketImplementationConfig[ConnectionProtocol.Udp] = typeof(SteamSdrSocket);
+            c.EventReceived += e => { if (e.Code == PhotonNetwork.RpcEventCode) rpcs.Add(e); };
+            var all = others.Append(c).ToArray();
+            Assert.True(c.ConnectUsingSettings(new AppSettings { Server = "sdr://loopback", Port = 7777 }));
+            Pump(() => c.State == ClientState.ConnectedToMasterServer, all);
+            Assert.True(c.OpJoinRoom(room));
+            Pump(() => c.InRoom && PhotonNetwork.CurrentRoom.PlayerCount == all.Length + 1, all);
+            return c;
+        }
+
+        public static void CleanUp(params LoadBalancingClient[] others)
+        {
+            others = others.Where(c => c != null).ToArray();
+            foreach (var c in others) c.Disconnect();
+            PhotonNetwork.Disconnect();
+            try { Pump(() => PhotonNetwork.NetworkClientState == ClientState.Disconnected && others.All(c => c.State == ClientState.Disconnected), others); }
+            finally
+            {
+                SdrFabric.StopHost();
+                TestHost.ResetServer();
+                SteamLobbyManager.instance.LeaveLobby();
+            }
+        }
     }
 
     public class GamePatchTests
@@ -46,7 +113,7 @@ namespace RepoSteamTransport.Tests
             Assert.Equal("", s.AppIdVoice);
             Assert.False(s.UseNameServer);
 
-            var lm = SteamLobbyManager.instance ?? new GameObject("SteamLobbyManager").AddComponent<SteamLobbyManager>();
+            var lm = SteamLobbyManager.instance;
             Assert.True(lm.HostLobby(""));
             try
             {
@@ -114,6 +181,115 @@ namespace RepoSteamTransport.Tests
                 ModConfig.Verbose.Value = false;
                 GameDirector.instance = director;
                 LevelGenerator.Instance = level;
+            }
+        }
+
+        [Fact]
+        public void LeavingTheRoomOrTheLobby_StopsTheHostStack()
+        {
+            var nm = GameScene.Load();
+            var lm = SteamLobbyManager.instance;
+            foreach (var leave in new Action[] { nm.LeavePhotonRoom, lm.LeaveLobby })
+            {
+                try
+                {
+                    Assert.True(lm.HostLobby(""));
+                    GameScene.HostJoins("leave-room");
+                    // A remote player's session, carried by the relay.
+                    var relay = SdrFabric.ConnectClient(Steamworks.SteamClient.SteamId, 7777);
+                    GameScene.Pump(() => relay.Connected && SdrFabric.TryGetHostLanToken(out _));
+                    var connect = EnetCodec.BuildReliablePayload(255, 1, new byte[32]);
+                    connect[0] = EnetCodec.CT_CONNECT;
+                    relay.Connection.SendMessage(EnetCodec.BuildDatagram(0, Environment.TickCount, 0x1111, new List<byte[]> { connect }));
+                    GameScene.Pump(() => GameScene.SessionKeys().Any(k => k.StartsWith("sdr:c")));
+                    Assert.True(SdrFabric.UdpPhaseListenersBound());
+
+                    leave();
+                    Assert.False(SdrFabric.UdpPhaseListenersBound());
+                    Assert.Empty((IList)GameScene.GetStatic(typeof(SdrFabric), "Hosts"));
+                    Assert.DoesNotContain(GameScene.SessionKeys(), k => k.StartsWith("sdr:c"));
+                    Assert.False((bool)GameScene.GetStatic(typeof(LanDiscovery), "_hostRunning"));
+                    Assert.False(SdrFabric.TryGetHostLanToken(out _));
+                }
+                finally { GameScene.CleanUp(); }
+            }
+        }
+
+        [Fact]
+        public void LateJoin_ResendsTheStateToTheJoinerAlone_6sAnd18sLater()
+        {
+            var nm = GameScene.Load();
+            nm.gameEventSetCalls = nm.allPlayerSpawnedCalls = 0;
+            GameManager.instance.currentGameEvent = 4;
+            List<EventData> hostGot = new List<EventData>(), thirdGot = new List<EventData>(), joinerGot = new List<EventData>();
+            Action<EventData> onHost = e => { if (e.Code == PhotonNetwork.RpcEventCode) hostGot.Add(e); };
+            PhotonNetwork.NetworkingClient.EventReceived += onHost;
+            LoadBalancingClient third = null, joiner = null;
+            try
+            {
+                GameScene.HostJoins("late-room");
+                third = GameScene.Joins("late-room", thirdGot);
+                lock (Frame.Coroutines) Frame.Coroutines.RemoveAll(c => c.Owner == nm);   // the third player's own resends
+                joiner = GameScene.Joins("late-room", joinerGot, third);
+
+                Coroutine[] resends;
+                lock (Frame.Coroutines) resends = Frame.Coroutines.Where(c => c.Owner == nm).ToArray();
+                Assert.Equal(new[] { 6f, 18f }, resends.Select(c => ((WaitForSecondsRealtime)c.Routine.Current).Seconds));
+                Assert.All(resends, c => Assert.True(c.WaitUntil > DateTime.UtcNow.AddSeconds(5)));
+                foreach (var c in resends) c.WaitUntil = DateTime.MinValue;   // real time fast-forwarded
+                GameScene.Pump(() => joinerGot.Count == 4, third, joiner);
+                for (int i = 0; i < 20; i++) { Frame.Step(); third.Service(); Thread.Sleep(2); }
+                Assert.Empty(thirdGot);
+                Assert.Empty(hostGot);
+                Assert.Equal(0, nm.gameEventSetCalls + nm.allPlayerSpawnedCalls);
+
+                // The joining side's PUN hands each RPC to its NetworkManager (the scene's view).
+                GameManager.instance.currentGameEvent = 0;
+                var onEvent = typeof(PhotonNetwork).GetMethod("OnEvent", BindingFlags.NonPublic | BindingFlags.Static);
+                foreach (var e in joinerGot) onEvent.Invoke(null, new object[] { e });
+                Assert.Equal(2, nm.gameEventSetCalls);
+                Assert.Equal(2, nm.allPlayerSpawnedCalls);
+                Assert.Equal(4, GameManager.instance.currentGameEvent);
+            }
+            finally
+            {
+                PhotonNetwork.NetworkingClient.EventReceived -= onHost;
+                GameScene.CleanUp(third, joiner);
+            }
+        }
+
+        [Fact]
+        public void RegionsPage_ReconnectsThroughTheTransport_ThenPicksCustom()
+        {
+            GameScene.Load();
+            var settings = PhotonNetwork.PhotonServerSettings.AppSettings;
+            int tickets = Platforms.PlatformManager.instance.authTicketsSet;
+            var states = new List<ClientState>();
+            Action<ClientState, ClientState> onState = (from, to) => states.Add(to);
+            GameObject go = null;
+            try
+            {
+                GameScene.HostConnects();
+                settings.FixedRegion = "us";
+                PhotonNetwork.NetworkingClient.StateChanged += onState;
+                var page = (go = new GameObject("MenuPageRegions")).AddComponent<MenuPageRegions>();
+                page.loadingGraphics = go.AddComponent<LoadingGraphics>();
+                GameScene.Pump(() => page.pickedRegion != null);
+
+                Assert.Equal("custom", page.pickedRegion);
+                Assert.True(page.connectedToMaster);
+                Assert.True(page.loadingGraphics.done);
+                Assert.Contains(ClientState.Disconnected, states);
+                Assert.Equal(ClientState.ConnectedToMasterServer, states.Last());
+                Assert.Equal("sdr://loopback", settings.Server);
+                Assert.Equal("", settings.FixedRegion);
+                Assert.Equal(tickets + 1, Platforms.PlatformManager.instance.authTicketsSet);
+            }
+            finally
+            {
+                PhotonNetwork.NetworkingClient.StateChanged -= onState;
+                UnityEngine.Object.Destroy(go);
+                GameScene.CleanUp();
             }
         }
     }
