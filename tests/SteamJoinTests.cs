@@ -6,6 +6,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using ExitGames.Client.Photon;
+using Photon.Pun;
+using Photon.Realtime;
 using RepoSteamTransport.Transport;
 using UnityEngine;
 using Xunit;
@@ -16,6 +19,8 @@ namespace RepoSteamTransport.Tests
     public class SteamJoinTests : IDisposable
     {
         private readonly ulong _me;
+        private LoadBalancingClient _other;     // a second Photon client, served by Until
+        private Action _undo;
 
         public SteamJoinTests()
         {
@@ -25,6 +30,11 @@ namespace RepoSteamTransport.Tests
 
         public void Dispose()
         {
+            if (Steamworks.SteamClient.SteamId != _me) AsSteamId(_me);
+            _undo?.Invoke();
+            _other?.Disconnect();
+            PhotonNetwork.Disconnect();
+            Until(() => PhotonNetwork.NetworkClientState == ClientState.Disconnected && (_other == null || _other.State == ClientState.Disconnected), 3000);
             SteamLobbyManager.instance?.LeaveLobby();
             SdrFabric.StopHost();
             TestHost.ResetServer();
@@ -33,20 +43,28 @@ namespace RepoSteamTransport.Tests
         }
 
         // Frames until the condition holds (false after the deadline).
-        private static bool Until(Func<bool> done, int ms = 5000)
+        private bool Until(Func<bool> done, int ms = 5000)
         {
             var end = DateTime.UtcNow.AddMilliseconds(ms);
             while (!done())
             {
                 if (DateTime.UtcNow > end) return false;
                 Frame.Step();
+                _other?.Service();
                 Thread.Sleep(5);
             }
             return true;
         }
 
+        // The stand-in takes its SteamId from STEAM_STANDIN_ID at Init: one process plays two players.
+        private static void AsSteamId(ulong id)
+        {
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_ID", id.ToString());
+            Steamworks.SteamClient.Init(480);
+        }
+
         // This process hosts a lobby (Region written by the game's create) and the host stack.
-        private static Steamworks.Data.Lobby HostWithLobby()
+        private Steamworks.Data.Lobby HostWithLobby()
         {
             var lm = SteamLobbyManager.instance ?? new GameObject("lobby").AddComponent<SteamLobbyManager>();
             Assert.True(lm.HostLobby(""));
@@ -79,27 +97,84 @@ namespace RepoSteamTransport.Tests
         // A Photon join operation (226, room "r") as a reliable ENet command on channel 0.
         private static byte[] JoinDatagram(int challenge)
         {
-            var sb = new ExitGames.Client.Photon.StreamBuffer();
+            var sb = new StreamBuffer();
             sb.WriteByte(0xF3); sb.WriteByte(2);
-            new ExitGames.Client.Photon.Protocol16().SerializeOperationRequest(sb, new ExitGames.Client.Photon.OperationRequest
+            new Protocol16().SerializeOperationRequest(sb, new OperationRequest
             { OperationCode = 226, Parameters = new Dictionary<byte, object> { { 255, "r" } } }, false);
             return EnetCodec.BuildDatagram(0, Environment.TickCount, challenge, new List<byte[]> { EnetCodec.BuildReliablePayload(0, 1, sb.ToArray()) });
         }
 
-        private static IEnumerable<ExitGames.Client.Photon.OperationResponse> Responses(IEnumerable<byte[]> dgs)
+        private static IEnumerable<OperationResponse> Responses(IEnumerable<byte[]> dgs)
         {
             foreach (var dg in dgs)
                 if (EnetCodec.TryParseDatagram(dg, out _, out _, out _, out var cmds))
                     foreach (var c in cmds)
                         if (c.Type == EnetCodec.CT_SENDRELIABLE && c.Payload?.Length > 2 && c.Payload[0] == 0xF3 && c.Payload[1] == 3)
-                            yield return new ExitGames.Client.Photon.Protocol16().DeserializeOperationResponse(
-                                new ExitGames.Client.Photon.StreamBuffer(c.Payload.Skip(2).ToArray()), default);
+                            yield return new Protocol16().DeserializeOperationResponse(
+                                new StreamBuffer(c.Payload.Skip(2).ToArray()), default);
         }
 
         private static byte[] ReceiveOrNull(UdpClient udp)
         {
             try { var ep = new IPEndPoint(IPAddress.Any, 0); return udp.Receive(ref ep); }
             catch (SocketException) { return null; }
+        }
+
+        [Fact]
+        public void JoinByAddress_SignedHelloMasterPhaseGameServer_Actor2_EventsBothWays()
+        {
+            var lobby = HostWithLobby();
+            // The host's own Photon client, in its room through the in-process loopback (actor 1).
+            _other = new LoadBalancingClient { SerializationProtocol = SerializationProtocol.GpBinaryV16 };
+            _other.LoadBalancingPeer.SocketImplementationConfig[ConnectionProtocol.Udp] = typeof(SteamSdrSocket);
+            var hostGot = new List<object>();
+            _other.EventReceived += e => hostGot.Add(e.Parameters[245]);
+            Assert.True(_other.ConnectUsingSettings(new AppSettings { Server = "sdr://loopback", Port = 7777 }));
+            Assert.True(Until(() => _other.State == ClientState.ConnectedToMasterServer) && _other.OpJoinOrCreateRoom("addr-room"));
+            Assert.True(Until(() => _other.InRoom), "host in its room");
+
+            // The joining player: HostAddress, so direct UDP signed with the lobby's rtok.
+            ModConfig.Role.Value = "Client";
+            ModConfig.HostAddress.Value = "127.0.0.1";
+            Assert.True(Until(() => SdrFabric.GetHostLobbyToken() == lobby.GetData("rtok")), "client reads rtok");
+            var clientGot = new List<object>();
+            Action<EventData> onClient = e => clientGot.Add(e.Parameters[245]);
+            PhotonNetwork.NetworkingClient.EventReceived += onClient;
+            _undo = () => PhotonNetwork.NetworkingClient.EventReceived -= onClient;
+            Assert.True(PhotonNetwork.ConnectUsingSettings());
+            Assert.True(Until(() => PhotonNetwork.NetworkClientState == ClientState.ConnectedToMasterServer), "master phase");
+            Assert.Equal("sdr://127.0.0.1:7777", PhotonNetwork.NetworkingClient.MasterServerAddress);
+            Assert.True(PhotonNetwork.JoinRoom("addr-room"));
+            Assert.True(Until(() => PhotonNetwork.InRoom && _other.CurrentRoom.PlayerCount == 2), "joined the host's room");
+            // The game server is given by address (the interface that took the datagram), not by SteamId.
+            Assert.Matches(@"^sdr://\d+\.\d+\.\d+\.\d+:7778$", PhotonNetwork.NetworkingClient.GameServerAddress);
+            Assert.Equal(2, PhotonNetwork.LocalPlayer.ActorNumber);
+
+            Assert.True(_other.OpRaiseEvent(1, "to client", new RaiseEventOptions(), SendOptions.SendReliable));
+            Assert.True(PhotonNetwork.RaiseEvent(2, "to host", new RaiseEventOptions(), SendOptions.SendReliable));
+            Assert.True(Until(() => clientGot.Contains("to client") && hostGot.Contains("to host")), "events both ways");
+        }
+
+        [Fact]
+        public void JoinByLobby_LanDiscoveryFindsTheOwner_ThenDirectUdp()
+        {
+            // LAN discovery broadcasts: only inside the network namespace that .ci/run makes.
+            if (Environment.GetEnvironmentVariable("RST_NETNS") == null) return;
+            ulong owner = _me + 1000;
+            AsSteamId(owner);
+            var lobby = HostWithLobby();
+            AsSteamId(_me);
+            Assert.True(SteamLobbyManager.instance.JoinLobby(lobby.Id));
+            Assert.False(ModConfig.IsHostRole());
+            Assert.True(Until(() => SdrFabric.GetHostLobbyToken() == lobby.GetData("rtok")), "client reads rtok");
+
+            Assert.True(PhotonNetwork.ConnectUsingSettings());
+            Assert.True(Until(() => PhotonNetwork.NetworkClientState == ClientState.ConnectedToMasterServer, 8000), "master phase");
+            Assert.Equal($"sdr://{owner}:7777", PhotonNetwork.NetworkingClient.MasterServerAddress);
+            Assert.True(PhotonNetwork.JoinOrCreateRoom("lan-room"));
+            Assert.True(Until(() => PhotonNetwork.InRoom), "joined");
+            // The host answered the broadcast from the namespace's address: the ladder's first rung, not the relay.
+            Assert.Equal("sdr://192.0.2.1:7778", PhotonNetwork.NetworkingClient.GameServerAddress);
         }
 
         [Fact]
