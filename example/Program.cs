@@ -1,16 +1,21 @@
 // The game's part, and no more, for a run of the plug-in outside the game: Steam, the plug-in loaded as
 // BepInEx loads it (its config in BepInEx/config under the working directory), a Steam lobby hosted or
 // joined, the Photon app id set by the game's DataDirector, one Photon room, a short event now and then,
-// and Unity's frames until stopped or for the seconds given.
+// the game's voice client with its recorder on a microphone, and Unity's frames until stopped or for the
+// seconds given.
 //   Example host [seconds]            hosts a lobby and prints its id
 //   Example join <lobby id> [seconds]  joins that lobby
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
+using Photon.Voice;
+using Photon.Voice.PUN;
+using Photon.Voice.Unity;
 using RepoSteamTransport;
 using Steamworks;
 using UnityEngine;
@@ -59,6 +64,11 @@ internal static class Program
         for (var menus = DateTime.UtcNow.AddSeconds(0.5); DateTime.UtcNow < menus; Thread.Sleep(10)) Frame.Step();
         DataDirector.instance.PhotonSetAppId();
         PhotonNetwork.ConnectUsingSettings();
+        // The game's voice client, its recorder on the one microphone, which follows the room into its voice room.
+        Microphone.devices = new[] { "Microphone" };
+        var voice = new GameObject("VoiceConnection").AddComponent<PunVoiceClient>();
+        voice.PrimaryRecorder = voice.gameObject.AddComponent<Recorder>();
+        voice.PrimaryRecorder.RecordingEnabled = voice.PrimaryRecorder.TransmitEnabled = true;
 
         bool stop = false;
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop = true; };
@@ -95,11 +105,13 @@ internal static class Program
         for (var end = DateTime.UtcNow.AddSeconds(3); !done() && DateTime.UtcNow < end; Thread.Sleep(10)) Frame.Step();
     }
 
-    /// <summary>Prints what this client receives: the room, players, events and the game's RPCs.</summary>
+    /// <summary>Prints what this client receives: the room, players, events, the game's RPCs and voice.</summary>
     private sealed class Printer : MonoBehaviourPunCallbacks
     {
         public bool Leaving;
         private int _gameEvents, _spawned;
+        private Dictionary<RemoteVoiceInfo, int> _voiceFrames = new Dictionary<RemoteVoiceInfo, int>();
+        private DateTime _nextVoiceCount = DateTime.UtcNow.AddSeconds(5);
 
         private void Awake() => PhotonNetwork.NetworkingClient.EventReceived += e =>
         {
@@ -128,6 +140,21 @@ internal static class Program
             if (nm.allPlayerSpawnedCalls != _spawned) Console.WriteLine("[example] RPC AllPlayerSpawnedRPC received");
             _gameEvents = nm.gameEventSetCalls;
             _spawned = nm.allPlayerSpawnedCalls;
+
+            // Voice: each remote voice as it appears, its first frame, then the frames received every 5 s.
+            var voices = PunVoiceClient.ExistingInstance?.VoiceClient.RemoteVoiceInfos.ToList() ?? new List<RemoteVoiceInfo>();
+            foreach (var v in voices)
+            {
+                if (!_voiceFrames.TryGetValue(v, out int had))
+                    Console.WriteLine($"[example] remote voice {v.VoiceId} '{v.Name}' of actor {v.PlayerId}, speaker {(v.Speaker as Component)?.gameObject.name}");
+                if (had == 0 && v.FramesReceived > 0) Console.WriteLine($"[example] first voice frame of actor {v.PlayerId}: {v.LastFrame.Length} bytes");
+            }
+            _voiceFrames = voices.ToDictionary(v => v, v => v.FramesReceived);
+            if (voices.Count > 0 && DateTime.UtcNow >= _nextVoiceCount)
+            {
+                _nextVoiceCount = DateTime.UtcNow.AddSeconds(5);
+                Console.WriteLine($"[example] voice frames received: {string.Join(", ", voices.Select(v => $"actor {v.PlayerId} {v.FramesReceived}"))}");
+            }
         }
     }
 }
