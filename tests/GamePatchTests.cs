@@ -11,6 +11,7 @@ using RepoSteamTransport.Patches;
 using RepoSteamTransport.Transport;
 using UnityEngine;
 using Xunit;
+using static RepoSteamTransport.Tests.TestHost;
 
 namespace RepoSteamTransport.Tests
 {
@@ -28,40 +29,10 @@ namespace RepoSteamTransport.Tests
             return Make(NetworkManager.instance);
         }
 
-        public static void SetStatic(Type t, string field, object value) =>
-            t.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
-        public static object GetStatic(Type t, string field) => t.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-
         public static List<string> SessionKeys()
         {
             var sessions = (IDictionary)GetStatic(typeof(VirtualServer), "Sessions");
             lock (sessions) return sessions.Keys.Cast<string>().ToList();
-        }
-
-        /// <summary>Frames (and the other clients served) until done, for at most 10 s.</summary>
-        public static void Pump(Func<bool> done, params LoadBalancingClient[] others)
-        {
-            var until = DateTime.UtcNow.AddSeconds(10);
-            while (!done())
-            {
-                Assert.True(DateTime.UtcNow < until, "timed out");
-                Frame.Step();
-                foreach (var c in others) c.Service();
-                Thread.Sleep(2);
-            }
-        }
-
-        public static void HostConnects()
-        {
-            Assert.True(PhotonNetwork.ConnectUsingSettings());
-            Pump(() => PhotonNetwork.NetworkClientState == ClientState.ConnectedToMasterServer);
-        }
-
-        public static void HostJoins(string room)
-        {
-            HostConnects();
-            Assert.True(PhotonNetwork.JoinOrCreateRoom(room));
-            Pump(() => PhotonNetwork.InRoom);
         }
 
         /// <summary>Another player's client, joined to the host's room through the loopback.</summary>
@@ -128,10 +99,10 @@ namespace RepoSteamTransport.Tests
 
         private static void ResetProbes()
         {
-            GameScene.SetStatic(typeof(LoadingDiagPatch), "_lastLogTick", Environment.TickCount - 60000);
-            GameScene.SetStatic(typeof(AvatarsReadyProbePatch), "_lastLogTick", Environment.TickCount - 60000);
-            GameScene.SetStatic(typeof(AvatarsReadyProbePatch), "_lastResult", false);
-            GameScene.SetStatic(typeof(AllPlayerSpawnedProbePatch), "_logged", false);
+            SetStatic(typeof(LoadingDiagPatch), "_lastLogTick", Environment.TickCount - 60000);
+            SetStatic(typeof(AvatarsReadyProbePatch), "_lastLogTick", Environment.TickCount - 60000);
+            SetStatic(typeof(AvatarsReadyProbePatch), "_lastResult", false);
+            SetStatic(typeof(AllPlayerSpawnedProbePatch), "_logged", false);
         }
 
         private static void RunProbes(NetworkManager nm)
@@ -194,21 +165,21 @@ namespace RepoSteamTransport.Tests
                 try
                 {
                     Assert.True(lm.HostLobby(""));
-                    GameScene.HostJoins("leave-room");
+                    HostJoins("leave-room");
                     // A remote player's session, carried by the relay.
                     var relay = SdrFabric.ConnectClient(Steamworks.SteamClient.SteamId, 7777);
-                    GameScene.Pump(() => relay.Connected && SdrFabric.TryGetHostLanToken(out _));
+                    Pump(() => relay.Connected && SdrFabric.TryGetHostLanToken(out _));
                     var connect = EnetCodec.BuildReliablePayload(255, 1, new byte[32]);
                     connect[0] = EnetCodec.CT_CONNECT;
                     relay.Connection.SendMessage(EnetCodec.BuildDatagram(0, Environment.TickCount, 0x1111, new List<byte[]> { connect }));
-                    GameScene.Pump(() => GameScene.SessionKeys().Any(k => k.StartsWith("sdr:c")));
+                    Pump(() => GameScene.SessionKeys().Any(k => k.StartsWith("sdr:c")));
                     Assert.True(SdrFabric.UdpPhaseListenersBound());
 
                     leave();
                     Assert.False(SdrFabric.UdpPhaseListenersBound());
-                    Assert.Empty((IList)GameScene.GetStatic(typeof(SdrFabric), "Hosts"));
+                    Assert.Empty((IList)GetStatic(typeof(SdrFabric), "Hosts"));
                     Assert.DoesNotContain(GameScene.SessionKeys(), k => k.StartsWith("sdr:c"));
-                    Assert.False((bool)GameScene.GetStatic(typeof(LanDiscovery), "_hostRunning"));
+                    Assert.False((bool)GetStatic(typeof(LanDiscovery), "_hostRunning"));
                     Assert.False(SdrFabric.TryGetHostLanToken(out _));
                 }
                 finally { GameScene.CleanUp(); }
@@ -227,7 +198,7 @@ namespace RepoSteamTransport.Tests
             LoadBalancingClient third = null, joiner = null;
             try
             {
-                GameScene.HostJoins("late-room");
+                HostJoins("late-room");
                 third = GameScene.Joins("late-room", thirdGot);
                 lock (Frame.Coroutines) Frame.Coroutines.RemoveAll(c => c.Owner == nm);   // the third player's own resends
                 joiner = GameScene.Joins("late-room", joinerGot, third);
@@ -237,7 +208,7 @@ namespace RepoSteamTransport.Tests
                 Assert.Equal(new[] { 6f, 18f }, resends.Select(c => ((WaitForSecondsRealtime)c.Routine.Current).Seconds));
                 Assert.All(resends, c => Assert.True(c.WaitUntil > DateTime.UtcNow.AddSeconds(5)));
                 foreach (var c in resends) c.WaitUntil = DateTime.MinValue;   // real time fast-forwarded
-                GameScene.Pump(() => joinerGot.Count == 4, third, joiner);
+                Pump(() => joinerGot.Count == 4, third, joiner);
                 for (int i = 0; i < 20; i++) { Frame.Step(); third.Service(); Thread.Sleep(2); }
                 Assert.Empty(thirdGot);
                 Assert.Empty(hostGot);
@@ -269,12 +240,12 @@ namespace RepoSteamTransport.Tests
             GameObject go = null;
             try
             {
-                GameScene.HostConnects();
+                HostConnects();
                 settings.FixedRegion = "us";
                 PhotonNetwork.NetworkingClient.StateChanged += onState;
                 var page = (go = new GameObject("MenuPageRegions")).AddComponent<MenuPageRegions>();
                 page.loadingGraphics = go.AddComponent<LoadingGraphics>();
-                GameScene.Pump(() => page.pickedRegion != null);
+                Pump(() => page.pickedRegion != null);
 
                 Assert.Equal("custom", page.pickedRegion);
                 Assert.True(page.connectedToMaster);

@@ -7,6 +7,7 @@ using Photon.Realtime;
 using RepoSteamTransport.Transport;
 using UnityEngine;
 using Xunit;
+using static RepoSteamTransport.Tests.TestHost;
 
 namespace RepoSteamTransport.Tests
 {
@@ -21,32 +22,11 @@ namespace RepoSteamTransport.Tests
 
     public class HostJobTests
     {
-        /// <summary>Steps frames (the plug-in's Update pumps the fabric, PhotonHandler serves PUN) until done.</summary>
-        private static void Pump(Func<bool> done, LoadBalancingClient other = null, int seconds = 10)
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done())
-            {
-                Assert.True(DateTime.UtcNow < until, "timed out");
-                Frame.Step();
-                other?.Service();
-                Thread.Sleep(2);
-            }
-        }
-
-        private static void HostJoins(string room)
-        {
-            Assert.True(PhotonNetwork.ConnectUsingSettings());
-            Pump(() => PhotonNetwork.NetworkClientState == ClientState.ConnectedToMasterServer);
-            Assert.True(PhotonNetwork.JoinOrCreateRoom(room));
-            Pump(() => PhotonNetwork.InRoom);
-        }
-
         private static void CleanUp(LoadBalancingClient other = null)
         {
             other?.Disconnect();
             PhotonNetwork.Disconnect();
-            try { Pump(() => PhotonNetwork.NetworkClientState == ClientState.Disconnected && (other == null || other.State == ClientState.Disconnected), other, 3); }
+            try { Pump(() => PhotonNetwork.NetworkClientState == ClientState.Disconnected && (other == null || other.State == ClientState.Disconnected), other); }
             finally
             {
                 SdrFabric.StopHost();

@@ -59,6 +59,37 @@ namespace RepoSteamTransport.Tests
             foreach (var k in keys) Transport.VirtualServer.EvictSession(k, "test reset");
         }
 
+        public static void SetStatic(Type t, string field, object value) =>
+            t.GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, value);
+        public static object GetStatic(Type t, string field) =>
+            t.GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+
+        /// <summary>Frames (the plug-in's Update pumps the fabric, PUN is served) and the other clients served, until done, for at most 10 s.</summary>
+        public static void Pump(Func<bool> done, params Photon.Realtime.LoadBalancingClient[] others)
+        {
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (!done())
+            {
+                Assert.True(DateTime.UtcNow < until, "timed out");
+                Frame.Step();
+                foreach (var c in others) c?.Service();
+                System.Threading.Thread.Sleep(2);
+            }
+        }
+
+        public static void HostConnects()
+        {
+            Assert.True(Photon.Pun.PhotonNetwork.ConnectUsingSettings());
+            Pump(() => Photon.Pun.PhotonNetwork.NetworkClientState == Photon.Realtime.ClientState.ConnectedToMasterServer);
+        }
+
+        public static void HostJoins(string room)
+        {
+            HostConnects();
+            Assert.True(Photon.Pun.PhotonNetwork.JoinOrCreateRoom(room));
+            Pump(() => Photon.Pun.PhotonNetwork.InRoom);
+        }
+
         public static bool Logged(string part) { lock (Lines) return Lines.Exists(l => l != null && l.Contains(part)); }
         public static void ClearLog() { lock (Lines) Lines.Clear(); }
     }

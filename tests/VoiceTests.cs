@@ -12,35 +12,13 @@ using RepoSteamTransport.Patches;
 using RepoSteamTransport.Transport;
 using UnityEngine;
 using Xunit;
+using static RepoSteamTransport.Tests.TestHost;
 using Object = UnityEngine.Object;
 
 namespace RepoSteamTransport.Tests
 {
     public class VoiceTests
     {
-        private static void SetStatic(Type t, string field, object value) =>
-            t.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
-
-        /// <summary>Steps frames (the plug-in's Update pumps the fabric; the clients are served in theirs) until done.</summary>
-        private static void Pump(Func<bool> done, int seconds = 10)
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done())
-            {
-                Assert.True(DateTime.UtcNow < until, "timed out");
-                Frame.Step();
-                Thread.Sleep(2);
-            }
-        }
-
-        private static void HostJoins(string room)
-        {
-            Assert.True(PhotonNetwork.ConnectUsingSettings());
-            Pump(() => PhotonNetwork.NetworkClientState == ClientState.ConnectedToMasterServer);
-            Assert.True(PhotonNetwork.JoinOrCreateRoom(room));
-            Pump(() => PhotonNetwork.InRoom);
-        }
-
         /// <summary>The host in a room, its PunVoiceClient transmitting in the voice room, and a second voice connection there.</summary>
         private static (PunVoiceClient, VoiceConnection) VoiceRoom(string room)
         {
@@ -64,7 +42,7 @@ namespace RepoSteamTransport.Tests
         {
             foreach (var v in voices.Where(v => v != null)) { v.Client.Disconnect(); Object.Destroy(v.gameObject); }
             PhotonNetwork.Disconnect();
-            try { Pump(() => PhotonNetwork.NetworkClientState == ClientState.Disconnected, 3); }
+            try { Pump(() => PhotonNetwork.NetworkClientState == ClientState.Disconnected); }
             finally
             {
                 Microphone.devices = new string[0];
