@@ -163,6 +163,9 @@ namespace RepoSteamTransport.Tests
             ulong owner = _me + 1000;
             AsSteamId(owner);
             var lobby = HostWithLobby();
+            // The namespace's ZeroTier-named interface: the host publishes its address as ztip.
+            Assert.NotNull(ModConfig.GetZeroTierIp());
+            Assert.True(Until(() => lobby.GetData("ztip") == ModConfig.GetZeroTierIp()), "ztip published");
             AsSteamId(_me);
             Assert.True(SteamLobbyManager.instance.JoinLobby(lobby.Id));
             Assert.False(ModConfig.IsHostRole());
@@ -173,8 +176,8 @@ namespace RepoSteamTransport.Tests
             Assert.Equal($"sdr://{owner}:7777", PhotonNetwork.NetworkingClient.MasterServerAddress);
             Assert.True(PhotonNetwork.JoinOrCreateRoom("lan-room"));
             Assert.True(Until(() => PhotonNetwork.InRoom), "joined");
-            // The host answered the broadcast from the namespace's address: the ladder's first rung, not the relay.
-            Assert.Equal("sdr://192.0.2.1:7778", PhotonNetwork.NetworkingClient.GameServerAddress);
+            // The host answered the broadcast from one of the namespace's addresses: the ladder's first rung, not the relay.
+            Assert.Matches(@"^sdr://(192\.0\.2|198\.51\.100)\.1:7778$", PhotonNetwork.NetworkingClient.GameServerAddress);
         }
 
         [Fact]
