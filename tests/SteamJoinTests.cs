@@ -181,6 +181,28 @@ namespace RepoSteamTransport.Tests
         }
 
         [Fact]
+        public void RelayRetry_ReplacesThePendingConnection_AndClosesIt()
+        {
+            // The ladder's LAN discovery broadcasts first: only inside the CI namespace.
+            if (Environment.GetEnvironmentVariable("RST_NETNS") == null) return;
+            ModConfig.Role.Value = "Client";
+            ModConfig.HostSteamId.Value = (_me + 2000).ToString();   // nobody listens: the relay stays pending
+            _undo = () => ModConfig.HostSteamId.Value = "";
+            Assert.True(PhotonNetwork.ConnectUsingSettings());
+            var peer = typeof(PhotonPeer).GetField("_connection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(PhotonNetwork.NetworkingClient.LoadBalancingPeer);
+            var socket = (SteamSdrSocket)RawClient.Get(peer, "Socket");
+            HostConnection Pending() => (HostConnection)RawClient.Get(socket, "_clientMgr");
+            Assert.True(Until(() => Pending() != null, 8000), "relay pending");
+            var first = Pending();
+
+            Assert.True(socket.RetryConnect());
+            Assert.True(Until(() => Pending() != first), "the retry's connection installed");
+            Assert.Null(first.Owner);
+            Assert.True(Until(() => first.Connection.SendMessage(new byte[1]) == Steamworks.Result.InvalidParam), "the replaced connection closed");
+        }
+
+        [Fact]
         public void RelayConnection_CarriesSessionIntoVirtualServer()
         {
             Assert.True(SdrFabric.StartHost());
@@ -239,6 +261,11 @@ namespace RepoSteamTransport.Tests
             Assert.Null(Ask($"REPOQ|{_me + 1}|{tok}"));
             Assert.Null(Ask($"REPOQ|{_me}|0000000000000000"));
             Assert.Null(Ask($"REPOQ|{_me}"));
+
+            // Restarted while the old responder thread still waits for the lock on its way out.
+            var sync = typeof(LanDiscovery).GetField("ResponderSync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            lock (sync) { LanDiscovery.StopHostResponder(); LanDiscovery.StartHostResponder(_me, tok); }
+            Assert.True(Until(() => Ask($"REPOQ|{_me}|{tok}") == $"REPOA|{_me}|{tok}"), "responder restarted");
         }
 
         [Fact]

@@ -215,7 +215,7 @@ namespace RepoSteamTransport.Tests
             a.Op(254);
             EventData left = b.Events(254).Single();
             Assert.Equal(1, left.Parameters[254]);
-            Assert.Equal(2, left.Parameters[248]);
+            Assert.Equal(2, left.Parameters[203]);
             c.Op(253, (byte)244, (byte)5, (byte)246, (byte)2);
             Assert.Equal("010", Got(5));
         }

@@ -80,7 +80,9 @@ namespace RepoSteamTransport.Transport
                     // Stop henüz thread'i sonlandırmamış olabilir (join olmasa da). Eski socket
                     // kapatılana kadar etmen bir süre bekle; kapanırsa taze bir thread başlat,
                     // kapanmazsa geri çık — aksi halde "Address already in use" ile ölürdük.
-                    for (int i = 0; i < 10 && _responderThread.IsAlive; i++) Thread.Sleep(10);
+                    // Monitor.Wait gives ResponderSync up while it waits: the old thread's finally
+                    // takes it on its way out, and would otherwise stay blocked behind this wait.
+                    for (int i = 0; i < 10 && _responderThread.IsAlive; i++) Monitor.Wait(ResponderSync, 10);
                     // After roughly 100 ms of waiting the old thread may still hold the port;
                     // binding again would fail, so the responder is left stopped instead.
                     if (_responderThread.IsAlive)

@@ -249,8 +249,8 @@ namespace RepoSteamTransport.Transport
                 // instead of a silently healthy-looking socket nobody can reach.
                 foreach (int port in new[] { 7777, 7778, 7779 })
                 {
-                    // If this throws partway through the ports, the listeners already added stay
-                    // in Hosts, and the catch below returns false with them up.
+                    // If this throws partway through the ports, the catch below takes down the
+                    // listeners already added, so the next StartHost raises the whole stack.
                     var listener = SteamNetworkingSockets.CreateRelaySocket<HostListener>(port);
                     listener.VirtualPort = port;
                     lock (Sync) Hosts.Add(listener);
@@ -275,6 +275,7 @@ namespace RepoSteamTransport.Transport
             catch (Exception ex)
             {
                 Plugin.Log.LogError($"[SDR] failed to create relay socket: {ex}");
+                StopHost();
                 return false;
             }
         }

@@ -471,8 +471,9 @@ namespace RepoSteamTransport.Transport
                         _mode = Mode.None;
                         return false;
                     }
-                    // _clientMgr is cleared only after the UDP connect succeeded. On failure the
-                    // method returns with mode None instead.
+                    // _clientMgr is closed and cleared only after the UDP connect succeeded. On
+                    // failure the method returns with mode None instead.
+                    SdrFabric.DisconnectClient(_clientMgr);
                     _clientMgr = null;
                     _udpThread = new System.Threading.Thread(UdpReceiveLoop)
                     {
@@ -531,10 +532,12 @@ namespace RepoSteamTransport.Transport
             clientMgr.OnClosed = OnRemoteClosed;
             clientMgr.DataSink = DeliverFromServer;
             bool installed = false;
+            HostConnection previous = null;
             lock (_stateLock)
             {
                 if (State == PhotonSocketState.Connecting && !token.IsCancellationRequested)
                 {
+                    previous = _clientMgr;
                     _clientMgr = clientMgr;
                     _mode = Mode.Client;
                     installed = true;
@@ -545,6 +548,13 @@ namespace RepoSteamTransport.Transport
                 clientMgr.Owner = null;
                 SdrFabric.DisconnectClient(clientMgr);
                 return;
+            }
+            // The manager this retry replaces is detached and closed, so it neither stays open
+            // nor reports its close to this socket.
+            if (previous != null && previous != clientMgr)
+            {
+                previous.Owner = null;
+                SdrFabric.DisconnectClient(previous);
             }
             if (Plugin.Verbose) Plugin.Log.LogWarning($"[SteamSdrSocket] Steam P2P retry #{_retries} -> sdr://{hostId}:{port}");
         }

@@ -90,11 +90,12 @@ public static class VirtualServer
     private const byte PkEvCode = 244;
     private const byte PkExpectedValues = 231;
     private const byte PkAddress = 230;
+    private const byte PkMasterClientId = 203;   // new master in the leave event
     private const byte PkRoomName = 255;
 
     /// <summary>Room-properties hashtable keys.</summary>
     private const byte RpMasterClientId = 248;
-    private const byte RpIsOpen = 254;
+    private const byte RpIsOpen = 253;
     private const byte RpMaxPlayers = 255;
 
     /// <summary>EvCache: keep this event in the room cache.</summary>
@@ -1365,11 +1366,6 @@ public static class VirtualServer
                 }
             }
 
-            if (session.Actor == null && room.Actors.Count > 0 && IsRoomFull(room))
-            {
-                RejectJoinWith(session, req, payloads, encrypted, "room is full", closeLink: false);
-                return;
-            }
             if (session.Actor == null && Plugin.Verbose && IsRoomClosed(room) && ConsumeLogSlot(ParseLogLastTick, "m11:isopen", LogRateIntervalMs))
                 Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] room IsOpen=false in creation props - join allowed (vanilla opens later)");
 
@@ -1412,6 +1408,12 @@ public static class VirtualServer
                     RemoveActorFromRoom(ghost);
                     if (!string.Equals(ghost.SourceKey, session.SourceKey, StringComparison.Ordinal))
                         Sessions.Remove(ghost.SourceKey);
+                }
+                // Checked once the ghosts are gone, so a returning client takes its ghost's slot.
+                if (room.Actors.Count > 0 && IsRoomFull(room))
+                {
+                    RejectJoinWith(session, req, payloads, encrypted, "room is full", closeLink: false);
+                    return;
                 }
 
                 if (reusedNr > 0)
@@ -1679,22 +1681,9 @@ public static class VirtualServer
 
             var evParams = new ParameterDictionary();
             evParams.Add(PkData, voiceData);
-            byte[] evBody = BuildEventBody(evCode, evParams);
-
-            // Append the sender (param 254, int) and bump the parameter count.
-            byte[] body = new byte[evBody.Length + 6];
-            Buffer.BlockCopy(evBody, 0, body, 0, evBody.Length);
-            int at = evBody.Length;
-            body[at] = PkActorNr;
-            body[at + 1] = (byte)'i';
-            body[at + 2] = (byte)(sender >> 24);
-            body[at + 3] = (byte)(sender >> 16);
-            body[at + 4] = (byte)(sender >> 8);
-            body[at + 5] = (byte)(sender & 0xFF);
-            int paramCount = body[1] << 8 | body[2];
-            int newCount = paramCount + 1;
-            body[1] = (byte)(newCount >> 8);
-            body[2] = (byte)(newCount & 0xFF);
+            // The sender (param 254, int) goes in last, written by the selected serializer.
+            evParams.Add(PkActorNr, sender);
+            byte[] body = BuildEventBody(evCode, evParams);
 
             if (evCode == 202)
             {
@@ -1721,20 +1710,34 @@ public static class VirtualServer
     /// </summary>
     private static void RelayEventRaw(VRoom room, ClientSession session, byte evCode, int sender, int cache, byte[] rawBody, int[]? targetActors, int receiver, bool unreliable, int[]? cachedViewIds)
     {
-        int paramCount = rawBody.Length >= 3 ? rawBody[1] << 8 | rawBody[2] : 0;
-        int newCount = paramCount + 1;
-        byte[] evBody = new byte[rawBody.Length + 6];
-        evBody[0] = evCode;
-        evBody[1] = (byte)(newCount >> 8);
-        evBody[2] = (byte)(newCount & 0xFF);
-        Buffer.BlockCopy(rawBody, 3, evBody, 3, rawBody.Length - 3);
-        int at = rawBody.Length;
-        evBody[at] = PkActorNr;
-        evBody[at + 1] = (byte)'i';
-        evBody[at + 2] = (byte)(sender >> 24);
-        evBody[at + 3] = (byte)(sender >> 16);
-        evBody[at + 4] = (byte)(sender >> 8);
-        evBody[at + 5] = (byte)(sender & 0xFF);
+        byte[] evBody;
+        if (_serializer is Protocol18)
+        {
+            // The patch below writes GpBinaryV16's count width and int type code; under V18 the
+            // request's parameters are serialized anew as the event, the sender added.
+            var evParams = new ParameterDictionary();
+            foreach (KeyValuePair<byte, object> p in _serializer.DeserializeOperationRequest(new StreamBuffer(rawBody), default(IProtocol.DeserializationFlags)).Parameters)
+                evParams[p.Key] = p.Value;
+            evParams[PkActorNr] = sender;
+            evBody = BuildEventBody(evCode, evParams);
+        }
+        else
+        {
+            int paramCount = rawBody.Length >= 3 ? rawBody[1] << 8 | rawBody[2] : 0;
+            int newCount = paramCount + 1;
+            evBody = new byte[rawBody.Length + 6];
+            evBody[0] = evCode;
+            evBody[1] = (byte)(newCount >> 8);
+            evBody[2] = (byte)(newCount & 0xFF);
+            Buffer.BlockCopy(rawBody, 3, evBody, 3, rawBody.Length - 3);
+            int at = rawBody.Length;
+            evBody[at] = PkActorNr;
+            evBody[at + 1] = (byte)'i';
+            evBody[at + 2] = (byte)(sender >> 24);
+            evBody[at + 3] = (byte)(sender >> 16);
+            evBody[at + 4] = (byte)(sender >> 8);
+            evBody[at + 5] = (byte)(sender & 0xFF);
+        }
 
         if (cache == CacheAddedToRoomCache || cache == CacheAddedToRoomCacheGlobal)
         {
@@ -2255,7 +2258,7 @@ public static class VirtualServer
         if (room.GameProps[RpMasterClientId] is int masterNr && masterNr == actor.ActorNr && newMaster > 0)
         {
             room.GameProps[RpMasterClientId] = newMaster;
-            leaveEvent[RpMasterClientId] = newMaster;
+            leaveEvent[PkMasterClientId] = newMaster;
         }
         BroadcastEvent(room, EvLeave, leaveEvent, actor.ActorNr);
     }

@@ -27,11 +27,11 @@ namespace Photon.Realtime
     public static class ParameterCode
     {
         public const byte RoomName = 255, ActorNr = 254, ActorList = 252, PlayerProperties = 249, GameProperties = 248, Cache = 247,
-            ReceiverGroup = 246, Data = 245, Code = 244, Address = 230, JoinMode = 215;
+            ReceiverGroup = 246, Data = 245, Code = 244, Address = 230, JoinMode = 215, MasterClientId = 203;
     }
     public static class EventCode { public const byte Join = 255, Leave = 254; }
     /// <summary>Room-property keys the server reads.</summary>
-    public static class GamePropertyKey { public const byte MaxPlayers = 255, IsOpen = 254, MasterClientId = 248; }
+    public static class GamePropertyKey { public const byte MaxPlayers = 255, IsOpen = 253, MasterClientId = 248; }
 
     public class RaiseEventOptions
     {
@@ -377,7 +377,7 @@ namespace Photon.Realtime
                 if (left == null) return;
                 room.Players.Remove(actorNr);
                 int master = room.MasterClientId;
-                if (eventData.Parameters.TryGetValue(GamePropertyKey.MasterClientId, out object m) && m is int newMaster)
+                if (eventData.Parameters.TryGetValue(ParameterCode.MasterClientId, out object m) && m is int newMaster)
                 {
                     room.MasterClientId = newMaster;
                     room.CustomProperties[GamePropertyKey.MasterClientId] = newMaster;
