@@ -64,11 +64,11 @@ namespace RepoSteamTransport
                          msg.Contains("Photon") || msg.Contains("Join") || msg.Contains("scene") ||
                          msg.Contains("Level") || msg.Contains("Property") || msg.Contains("index");
                 if (!v) return;
-                var short_ = msg.Length > 220 ? msg.Substring(0, 220) : msg;
+                var clipped = msg.Length > 220 ? msg.Substring(0, 220) : msg;
                 if (type == LogType.Error || type == LogType.Exception)
-                    Log?.LogWarning("[pv] " + short_);
+                    Log?.LogWarning("[pv] " + clipped);
                 else
-                    Log?.LogInfo("[pv] " + short_);
+                    Log?.LogInfo("[pv] " + clipped);
             };
 
             // Keep running when alt-tabbed.

@@ -139,12 +139,12 @@ namespace RepoSteamTransport.Transport
                         remote = new IPEndPoint(IPAddress.Any, 0);
                         data = udp.Receive(ref remote);
                     }
-                    catch (SocketException sex)
+                    catch (SocketException se)
                     {
                         // Interrupted means the socket was closed underneath Receive; other socket
                         // errors, such as a reset caused by an earlier reply, are skipped and the
                         // loop keeps listening.
-                        if (sex.SocketErrorCode == SocketError.Interrupted) break;
+                        if (se.SocketErrorCode == SocketError.Interrupted) break;
                         continue;
                     }
                     catch (ObjectDisposedException)
@@ -272,12 +272,12 @@ namespace RepoSteamTransport.Transport
                             IPEndPoint remote = null;
                             byte[] resp;
                             try { resp = udp.Receive(ref remote); }
-                            catch (SocketException sex)
+                            catch (SocketException se)
                             {
                                 // A timeout ends only this listening round; any other socket error
                                 // falls through to the outer catch and the search gives up with
                                 // null.
-                                if (sex.SocketErrorCode == SocketError.TimedOut) break;
+                                if (se.SocketErrorCode == SocketError.TimedOut) break;
                                 throw;
                             }
                             string reply = Encoding.ASCII.GetString(resp);

@@ -247,7 +247,7 @@ public static class VirtualServer
     /// </summary>
     public static void HandleClientDatagram(string sourceKey, byte[] datagram, Action<byte[]> sendToClient, string? advertiseAddress = null)
     {
-        if (!EnetCodec.TryParseDatagram(datagram, out _, out int clientPeerId, out int challenge, out List<EnetCodec.IncomingCommand>? commands))
+        if (!EnetCodec.TryParseDatagram(datagram, out _, out int sentTime, out int challenge, out List<EnetCodec.IncomingCommand>? commands))
         {
             if (Plugin.Verbose && ConsumeLogSlot(ParseLogLastTick, sourceKey, LogRateIntervalMs))
                 Plugin.Log.LogWarning($"[vserver:{sourceKey}] malformed datagram ({datagram?.Length ?? 0}B)");
@@ -316,8 +316,8 @@ public static class VirtualServer
 
         var ackCommands = new List<byte[]>();
         var payloadCommands = new List<byte[]>();
-        bool voiceDatagram = sourceKey.StartsWith("sdr:", StringComparison.Ordinal);
-        if (voiceDatagram && Plugin.Verbose)
+        bool relayDatagram = sourceKey.StartsWith("sdr:", StringComparison.Ordinal);
+        if (relayDatagram && Plugin.Verbose)
         {
             StringBuilder types = new StringBuilder();
             foreach (var c in commands) types.Append($"{c.Type}(seq={c.ReliableSeq},{c.Size}B) ");
@@ -338,7 +338,7 @@ public static class VirtualServer
                 }
 
                 if (EnetCodec.IsFlaggedReliable(cmd.Flags))
-                    ackCommands.Add(EnetCodec.BuildAck(cmd, clientPeerId));
+                    ackCommands.Add(EnetCodec.BuildAck(cmd, sentTime));
 
                 switch (cmd.Type)
                 {
@@ -371,13 +371,13 @@ public static class VirtualServer
                     case CmdAcknowledge:
                         if (cmd.Raw.Length < 16)
                             continue;
-                        int ackedSeqE = EnetCodec.ReadIntBE(cmd.Raw, 12);
+                        int ackedSeq = EnetCodec.ReadIntBE(cmd.Raw, 12);
                         lock (Lock)
                         {
-                            session.UnackedCmds.Remove(ackedSeqE);
-                            session.UnackedFirstTick.Remove(ackedSeqE);
-                            session.UnackedLastSentTick.Remove(ackedSeqE);
-                            session.UnackedResends.Remove(ackedSeqE);
+                            session.UnackedCmds.Remove(ackedSeq);
+                            session.UnackedFirstTick.Remove(ackedSeq);
+                            session.UnackedLastSentTick.Remove(ackedSeq);
+                            session.UnackedResends.Remove(ackedSeq);
                         }
                         continue;
 
@@ -399,11 +399,11 @@ public static class VirtualServer
                         return;
 
                     case CmdSendUnreliable:
-                        ChannelRx unsequencedRx = GetRxChannel(session, cmd.Channel);
-                        bool staleUnsequenced = unsequencedRx.LastUnreliableSeq != 0 && cmd.UnreliableSeq <= unsequencedRx.LastUnreliableSeq;
-                        if (cmd.UnreliableSeq > unsequencedRx.LastUnreliableSeq)
-                            unsequencedRx.LastUnreliableSeq = cmd.UnreliableSeq;
-                        if (staleUnsequenced)
+                        ChannelRx unreliableRx = GetRxChannel(session, cmd.Channel);
+                        bool staleUnreliable = unreliableRx.LastUnreliableSeq != 0 && cmd.UnreliableSeq <= unreliableRx.LastUnreliableSeq;
+                        if (cmd.UnreliableSeq > unreliableRx.LastUnreliableSeq)
+                            unreliableRx.LastUnreliableSeq = cmd.UnreliableSeq;
+                        if (staleUnreliable)
                             continue;
                         HandlePayload(session, cmd, payloadCommands, unreliable: true);
                         continue;
@@ -435,10 +435,10 @@ public static class VirtualServer
                             bool forcedGapSkip = false;
                             while (rx.Pending.Count > MaxPendingReliable || rx.PendingBytes > PendingBytesBudget)
                             {
-                                var enum2 = rx.Pending.Keys.GetEnumerator();
-                                if (!enum2.MoveNext())
+                                var pendingKeys = rx.Pending.Keys.GetEnumerator();
+                                if (!pendingKeys.MoveNext())
                                     break;
-                                int lowest = enum2.Current;
+                                int lowest = pendingKeys.Current;
                                 if (lowest == rx.NextExpectedSeq)
                                 {
                                     DispatchReliableOp(session, rx.Pending[lowest], payloadCommands);
@@ -466,12 +466,12 @@ public static class VirtualServer
 
                     case CmdSeqAdvance:
                         // Advances the channel's reliable cursor past this command's sequence.
-                        ChannelRx ufRx = GetRxChannel(session, cmd.Channel);
+                        ChannelRx advanceRx = GetRxChannel(session, cmd.Channel);
                         lock (Lock)
                         {
-                            if (cmd.ReliableSeq >= ufRx.NextExpectedSeq)
-                                ufRx.NextExpectedSeq = cmd.ReliableSeq + 1;
-                            PumpChannel(session, cmd.Channel, ufRx, payloadCommands);
+                            if (cmd.ReliableSeq >= advanceRx.NextExpectedSeq)
+                                advanceRx.NextExpectedSeq = cmd.ReliableSeq + 1;
+                            PumpChannel(session, cmd.Channel, advanceRx, payloadCommands);
                         }
                         continue;
 
