@@ -584,10 +584,10 @@ namespace RepoSteamTransport.Patches
     internal static class RegionsBypassPatch
     {
         /// <summary>
-        /// 800 is Harmony's Priority.First, so this prefix runs ahead of other prefixes on Start.
+        /// Priority.First makes this prefix run ahead of other prefixes on Start.
         /// Returning false then skips the original Start.
         /// </summary>
-        [HarmonyPrefix, HarmonyPriority(800)]
+        [HarmonyPrefix, HarmonyPriority(Priority.First)]
         private static bool Prefix(MenuPageRegions __instance)
         {
             if (!(ModConfig.Enabled?.Value ?? false)) return true;

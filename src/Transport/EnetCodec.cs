@@ -100,9 +100,9 @@ namespace RepoSteamTransport.Transport
 
         public static byte[] BuildAck(IncomingCommand cmd, int sentTime)
         {
-            var w = new byte[FragmentHeaderSize];
+            var w = new byte[20];
             w[0] = CT_ACK; w[1] = cmd.Channel; w[2] = 0; w[3] = 4;
-            WriteIntBE(w, 4, FragmentHeaderSize);
+            WriteIntBE(w, 4, w.Length);
             WriteIntBE(w, 8, 0);
             WriteIntBE(w, 12, cmd.ReliableSeq);
             WriteIntBE(w, 16, sentTime);
@@ -148,13 +148,13 @@ namespace RepoSteamTransport.Transport
             for (int i = 0; i < fragCount; i++)
             {
                 int take = Math.Min(chunk, total - offset);
-                var d = new byte[FragmentHeaderSize + 12 + take];
+                var d = new byte[HeaderSize + FragmentHeaderSize + take];
                 d[0] = CT_SENDFRAGMENT; d[1] = channel; d[2] = 1; d[3] = 4;
                 WriteIntBE(d, 4, d.Length);
                 WriteIntBE(d, 8, seqStart + i);          // fragment command reliableSeq
                 WriteIntBE(d, 12, seqStart);              // startSequenceNumber
                 WriteIntBE(d, 16, fragCount);             // fragmentCount
-                WriteIntBE(d, FragmentHeaderSize, i);     // fragmentNumber
+                WriteIntBE(d, 20, i);                     // fragmentNumber
                 WriteIntBE(d, 24, total);                 // totalLength
                 WriteIntBE(d, 28, offset);                // fragmentOffset
                 Buffer.BlockCopy(payload, offset, d, 32, take);

@@ -753,7 +753,7 @@ namespace RepoSteamTransport.Transport
                 Plugin.Log.LogError($"[SteamSdrSocket] Send failed: {e}");
                 // The socket error code is set before returning Exception, so Photon receives a
                 // code along with the failure.
-                SocketErrorCode = 10054;
+                SocketErrorCode = (int)SocketError.ConnectionReset;
                 return PhotonSocketError.Exception;
             }
         }

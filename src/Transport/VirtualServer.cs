@@ -755,7 +755,7 @@ public static class VirtualServer
             if (resend != null && resend.Count > 0)
             {
                 var batch = new List<byte[]>();
-                int batchBytes = 12;
+                int batchBytes = EnetCodec.DatagramHeaderSize;
                 var datagrams = new List<byte[]>();
                 foreach (byte[] cmd in resend)
                 {
@@ -763,7 +763,7 @@ public static class VirtualServer
                     {
                         datagrams.Add(EnetCodec.BuildDatagram(session.PeerId, TimeInt, session.Challenge, batch));
                         batch = new List<byte[]>();
-                        batchBytes = 12;
+                        batchBytes = EnetCodec.DatagramHeaderSize;
                     }
                     batch.Add(cmd);
                     batchBytes += cmd.Length;
@@ -921,7 +921,7 @@ public static class VirtualServer
                 {
                     Type = CmdSendReliable,
                     Channel = channel,
-                    Size = 12 + assembly.Buffer.Length,
+                    Size = EnetCodec.HeaderSize + assembly.Buffer.Length,
                     Payload = assembly.Buffer,
                     ReliableSeq = assembly.StartSeq,
                 };
@@ -943,7 +943,7 @@ public static class VirtualServer
     private static void HandleFragment(ClientSession session, EnetCodec.IncomingCommand cmd, List<byte[]> payloads)
     {
         byte[]? payload = cmd.Payload;
-        if (payload == null || payload.Length < 20)
+        if (payload == null || payload.Length < EnetCodec.FragmentHeaderSize)
         {
             if (Plugin.Verbose)
                 Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] fragment command too small ({(payload?.Length ?? 0)}B payload)");
@@ -1003,7 +1003,7 @@ public static class VirtualServer
                 return;
             }
 
-            int dataLength = payload.Length - 20;
+            int dataLength = payload.Length - EnetCodec.FragmentHeaderSize;
             if (fragmentOffset < 0 || (long)fragmentOffset + dataLength > assembly.Buffer.Length)
             {
                 if (Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] fragment out of range: startSeq={startSeq} number={fragmentNumber} offset={fragmentOffset} len={dataLength} total={assembly.TotalLength} - ignored");
@@ -1013,7 +1013,7 @@ public static class VirtualServer
             {
                 assembly.Have[fragmentNumber] = true;
                 assembly.Received++;
-                Buffer.BlockCopy(payload, 20, assembly.Buffer, fragmentOffset, dataLength);
+                Buffer.BlockCopy(payload, EnetCodec.FragmentHeaderSize, assembly.Buffer, fragmentOffset, dataLength);
             }
 
             // Arm the per-channel stall clock when the first fragment of the
@@ -2028,14 +2028,14 @@ public static class VirtualServer
     private static IEnumerable<byte[]> BuildBatchedDatagrams(ClientSession session, List<byte[]> commands)
     {
         var batch = new List<byte[]>();
-        int batchBytes = 12;
+        int batchBytes = EnetCodec.DatagramHeaderSize;
         foreach (byte[] cmd in commands)
         {
             if (batch.Count > 0 && (batch.Count >= MaxCommandsPerDatagram || batchBytes + cmd.Length > MaxDatagramBytes))
             {
                 yield return EnetCodec.BuildDatagram(session.PeerId, TimeInt, session.Challenge, batch);
                 batch = new List<byte[]>();
-                batchBytes = 12;
+                batchBytes = EnetCodec.DatagramHeaderSize;
             }
             batch.Add(cmd);
             batchBytes += cmd.Length;
