@@ -647,11 +647,9 @@ namespace RepoSteamTransport.Patches
             if (!(ModConfig.Enabled?.Value ?? false)) return;
             try
             {
-                int photonViewId;
                 // A boxed int of any other type, or null, leaves userData exactly as Photon passed
                 // it.
-                if (!(userData is int)) return;
-                photonViewId = (int)userData;
+                if (!(userData is int photonViewId)) return;
                 var pvType = AccessTools.TypeByName("Photon.Pun.PhotonView");
                 var find = AccessTools.Method(pvType, "Find", new System.Type[] { typeof(int) });
                 var pv = find?.Invoke(null, new object[] { photonViewId });
@@ -714,11 +712,10 @@ namespace RepoSteamTransport.Patches
             if (string.IsNullOrEmpty(settings.AppIdRealtime)) settings.AppIdRealtime = "repotransport";
             if (PhotonNetwork.NetworkingClient != null)
             {
-                var voiceProto = PhotonNetwork.NetworkingClient.SerializationProtocol;
                 // The voice peer must use the same serializer as the main client, which
                 // VirtualServer was configured with. The copy is skipped when PhotonNetwork has no
                 // client.
-                __instance.Client.SerializationProtocol = voiceProto;
+                __instance.Client.SerializationProtocol = PhotonNetwork.NetworkingClient.SerializationProtocol;
             }
             var peer = __instance.Client?.LoadBalancingPeer;
             if (peer != null)

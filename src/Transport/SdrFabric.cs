@@ -99,7 +99,7 @@ namespace RepoSteamTransport.Transport
         {
             var action = new QueuedAction
             {
-                Work = () => token.IsCancellationRequested ? (object)default(T) : (object)work(),
+                Work = () => token.IsCancellationRequested ? default(T) : work(),
                 Done = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously),
             };
             UnityActions.Enqueue(action);
@@ -258,7 +258,7 @@ namespace RepoSteamTransport.Transport
                 // HostSteamId is set before the LAN responder starts and before any hello ACK can
                 // be sent, because both carry it.
                 HostSteamId = SteamClient.SteamId.Value;
-                if (Plugin.Verbose) Plugin.Log.LogInfo($"[SDR] host listening on relay ports {7777}/{7778}/{7779} (SteamId {HostSteamId})");
+                if (Plugin.Verbose) Plugin.Log.LogInfo($"[SDR] host listening on relay ports 7777/7778/7779 (SteamId {HostSteamId})");
 
                 // Answer clients' LAN discovery datagrams, now that the token exists.
                 LanDiscovery.StartHostResponder(HostSteamId, _hostToken);

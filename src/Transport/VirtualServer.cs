@@ -1366,7 +1366,7 @@ public static class VirtualServer
                 }
             }
 
-            if (session.Actor == null && Plugin.Verbose && IsRoomClosed(room) && ConsumeLogSlot(ParseLogLastTick, "m11:isopen", LogRateIntervalMs))
+            if (session.Actor == null && Plugin.Verbose && IsRoomClosed(room) && ConsumeLogSlot(ParseLogLastTick, "isopen", LogRateIntervalMs))
                 Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] room IsOpen=false in creation props - join allowed (vanilla opens later)");
 
             if (session.Actor == null)
