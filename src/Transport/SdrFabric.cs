@@ -701,12 +701,12 @@ namespace RepoSteamTransport.Transport
             lock (Sync) { loopbacks = Loopbacks.ToArray(); }
 
             // Loopback pipes: datagrams of a pipe without a sink are dropped.
-            foreach (var hp in loopbacks)
+            foreach (var pipe in loopbacks)
             {
-                if (hp.ClientToServer.IsEmpty) continue;
-                var key = hp.Key;
-                var sink = hp.Sink;
-                while (hp.ClientToServer.TryDequeue(out var dg))
+                if (pipe.ClientToServer.IsEmpty) continue;
+                var key = pipe.Key;
+                var sink = pipe.Sink;
+                while (pipe.ClientToServer.TryDequeue(out var dg))
                 {
                     if (sink != null)
                         VirtualServer.HandleClientDatagram(key, dg, (b) => sink(b), null);
